@@ -1,0 +1,9 @@
+namespace SIA3
+{
+    public class _Imports
+    {
+        protected void Execute()
+        {
+        }
+    }
+}
