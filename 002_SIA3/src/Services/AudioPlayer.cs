@@ -8,6 +8,9 @@ using NAudio.Wave;
 
 namespace SIA3.Services;
 
+// O que de fato saiu na caixa de som; Nenhuma (o padrão) é "não saiu som nenhum".
+public enum SaidaAudio { Nenhuma, ArquivoTocado, ElevenTocado, VozElevenPadraoTocada, VozGoogleTocada, VozWindowsTocada, ApenasBipe, Cancelado, Falhou }
+
 public sealed class ResultadoAudio
 {
     public ResultadoAudio(SaidaAudio saida, string motivo = "", bool arquivoNaoTocou = false)
@@ -123,19 +126,49 @@ internal sealed class EqualizerSampleProvider : ISampleProvider
         }
     }
 
-    public int Read(float[] buffer, int offset, int count)
+    public int Read(Span<float> buffer)
     {
-        int read = _source.Read(buffer, offset, count);
+        int read = _source.Read(buffer);
         int channels = _source.WaveFormat.Channels;
         for (int i = 0; i < read; i++)
         {
             int ch = i % channels;
-            float s = buffer[offset + i];
+            float s = buffer[i];
             s = _filtersByChannel[ch * 2].Transform(s);
             s = _filtersByChannel[ch * 2 + 1].Transform(s);
             if (s > 1f) s = 1f; else if (s < -1f) s = -1f;
-            buffer[offset + i] = s;
+            buffer[i] = s;
         }
         return read;
     }
+}
+
+// Motor de voz do SIA: uma instância para o processo, uma fala por vez.
+public sealed partial class AudioPlayer
+{
+    // Voz padrão: "Google pt-BR (gratuito)", em partes de até 180 caracteres.
+    private const string GoogleVoz = "pt-BR", GoogleModelo = "gtx", GoogleIdioma = "pt-BR";
+    private const int GoogleMaxChars = 180;
+
+    /// Partes de no máximo maxChars caracteres, na ordem: corta no fim de frase,
+    /// depois na vírgula, depois no espaço; só palavra maior que o limite é partida.
+    public static List<string> DividirTextoTts(string texto, int maxChars)
+    {
+        var partes = new List<string>();
+        string resto = Regex.Replace(texto ?? "", @"\s+", " ").Trim();
+        while (resto.Length > maxChars)
+        {
+            int corte = resto.LastIndexOfAny(new[] { '.', '!', '?', ';', ':' }, maxChars - 1) + 1;
+            if (corte <= 0) corte = resto.LastIndexOf(',', maxChars - 1) + 1;
+            if (corte <= 0) corte = resto.LastIndexOf(' ', maxChars);
+            if (corte <= 0) corte = maxChars;
+            partes.Add(resto[..corte].Trim());
+            resto = resto[corte..].Trim();
+        }
+        if (resto.Length > 0) partes.Add(resto);
+        return partes;
+    }
+
+    public static IEnumerable<string> ChavesCacheGoogle(string texto)
+        => DividirTextoTts(texto, GoogleMaxChars).Select(p => AudioStore.ChaveCache("google", GoogleVoz, GoogleModelo, GoogleIdioma, p));
 }

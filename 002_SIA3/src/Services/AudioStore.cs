@@ -17,6 +17,9 @@ public static class AudioStore
     public static string PastaSalvos => Path.Combine(Raiz, "Salvos");
     public static string PastaImportados => Path.Combine(Raiz, "Importados");
     public static string PastaCache => Path.Combine(Raiz, "Cache");
+    // Maior áudio aceito na importação.
+    public const int TamanhoMaximoAudioMb = 50;
+    public const long TamanhoMaximoAudioBytes = TamanhoMaximoAudioMb * 1024L * 1024L;
 
     public static void Inicializa()
     {
@@ -125,7 +128,7 @@ public static class AudioStore
 
     // Entradas sem uso há mais tempo que o limite saem; as chaves dos anúncios e
     // avisos cadastrados nunca são apagadas, para não serem regeneradas (e cobradas).
-    public static (int Removidos, long Bytes) LimpaCache(TimeSpan? maisVelhosQue)
+    public static (int Removidos, long Bytes) LimpaCache(TimeSpan? maisVelhosQue = null)
     {
         int n = 0; long bytes = 0;
         try

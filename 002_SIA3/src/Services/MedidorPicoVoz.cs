@@ -31,12 +31,12 @@ internal sealed class MedidorPicoVoz
         }
     }
 
-    internal void Observar(float[] buffer, int offset, int count)
+    internal void Observar(ReadOnlySpan<float> buffer)
     {
         var pico = 0f;
-        for (var i = 0; i < count; i++)
+        for (var i = 0; i < buffer.Length; i++)
         {
-            var valor = buffer[offset + i];
+            var valor = buffer[i];
             if (float.IsFinite(valor))
                 pico = Math.Max(pico, Math.Abs(valor));
         }
@@ -76,12 +76,12 @@ internal sealed class MedidorVozSampleProvider : ISampleProvider
         _medidor = medidor;
     }
 
-    public int Read(float[] buffer, int offset, int count)
+    public int Read(Span<float> buffer)
     {
         try
         {
-            var lidos = _origem.Read(buffer, offset, count);
-            if (lidos > 0) _medidor.Observar(buffer, offset, lidos);
+            var lidos = _origem.Read(buffer);
+            if (lidos > 0) _medidor.Observar(buffer[..lidos]);
             return lidos;
         }
         catch

@@ -5,6 +5,9 @@ using NAudio.Wave.SampleProviders;
 
 namespace SIA3.Services;
 
+// Repetição da playlist; a interface alterna com % 3.
+public enum RepeatMode { Off, All, One }
+
 /// <summary>Reprodutor de playlist com NAudio. Sem máscara: a lista é o mesmo
 /// conteúdo (base local da conta) que a interface mostra.</summary>
 public sealed class MusicPlayer : IDisposable {

@@ -2,7 +2,6 @@ using System.Diagnostics;
 using System.Globalization;
 using System.IO;
 using System.Text.Json;
-using SIA3.Storage;
 
 namespace SIA3.Services;
 

@@ -8,7 +8,6 @@ using System.Text.Json;
 using System.Threading;
 using System.Threading.Tasks;
 using Microsoft.Data.Sqlite;
-using SIA3.Models;
 
 namespace SIA3.Services
 {
@@ -400,6 +399,92 @@ END;
 
         public async Task<bool> SincronizarAsync()
             => (await SincronizarAsync(TimeSpan.Zero, null, null).ConfigureAwait(false)).Item1;
+
+        // Um ciclo: confere vínculos e acervo, sobe o que está pendente e desce o que mudou.
+        // Devolve se o ciclo completou e quantas edições ficaram retidas neste computador.
+        private async Task<(bool completo, long retidas)> SincronizarAsync(TimeSpan esperaTrava, SessaoLocal.Contexto? origem,
+                                                                          long? espacoEsperado)
+        {
+            if (!await _trava.WaitAsync(esperaTrava).ConfigureAwait(false))
+            {
+                Interlocked.Exchange(ref _pedido, 1);
+                return (false, 0);
+            }
+            Interlocked.Exchange(ref _pedido, 0);
+            var contexto = origem ?? SessaoLocal.Capturar();
+            int conta = contexto.Conta;
+            long ciclo = 0, retidas = 0;
+            bool ok = false;
+            try
+            {
+                if (conta <= 0 || !contexto.Atual) return (false, 0);
+                if (espacoEsperado.HasValue && EspacoConhecido(conta) != espacoEsperado.Value) return (false, 0);
+                DefinirSincronizando(true);
+                ciclo = _api.Comunicacao.IniciarSincronizacao(contexto);
+                _respostasDoCicloConfirmadas = true;
+                _recebidosNaDescida = 0;
+                _descidaSemConexao = false;
+                _descidaSemEspaco = false;
+                _falhaDescida = null;
+
+                // Enquanto os vínculos não fecharem, a edição de item que já existe no site espera.
+                bool segurar = !await ConferirVinculosAsync(conta, contexto).ConfigureAwait(false);
+                if (Database.BancoRecemCriado && !AcervoConferido(conta))
+                    MarcarAcervoConferido(conta);
+                if (!AcervoConferido(conta))
+                {
+                    // Descida completa que reconcilia o acervo local; as criações esperam por ela.
+                    bool esgotada = ConferenciaEsgotada(conta);
+                    if (!await EnviarAsync(conta, !esgotada, segurar, contexto).ConfigureAwait(false))
+                        ConferenciaNaoFechou(conta, "o envio do que já tem vínculo não completou");
+                    else if (!ZerarCursor(conta, segurar, out var soPorRetidas))
+                        ConferenciaNaoFechou(conta, soPorRetidas ? TextoRetidas(-1) : "há alterações esperando envio");
+                    else if (!await BaixarAsync(conta, true, null, contexto).ConfigureAwait(false))
+                        ConferenciaNaoFechou(conta, _falhaDescida ?? "a descida completa não completou");
+                    else
+                        ConferirAcervo(conta);
+                }
+                ok = await EnviarAsync(conta, !AcervoConferido(conta) && !ConferenciaEsgotada(conta), segurar, contexto).ConfigureAwait(false)
+                     && await BaixarAsync(conta, false, null, contexto).ConfigureAwait(false);
+                if (ok && TemAckPendente())
+                    ok = await EnviarAsync(conta, !AcervoConferido(conta) && !ConferenciaEsgotada(conta), segurar, contexto).ConfigureAwait(false);
+                ok &= contexto.Atual;
+                retidas = EdicoesRetidas = segurar ? ContarRetidas(conta) : 0;
+                if (ok)
+                {
+                    UltimaOk = DateTime.Now;
+                    _falhasSeguidas = 0;
+                    UltimoErro = null;
+                    Database.PrimeiraSincronizacaoFeita();
+                    Database.SemearSeVazio(_recebidosNaDescida > 0);
+                    try { Mudou?.Invoke(); } catch { }
+                }
+                else
+                {
+                    _falhasSeguidas++;
+                    if (_falhaDescida != null)
+                        UltimoErro = _descidaSemConexao ? null : _falhaDescida;
+                }
+                return (ok, retidas);
+            }
+            catch (Exception ex)
+            {
+                _falhasSeguidas++;
+                RegistrarNoLog("o ciclo de sincronização falhou: " + ex.Message);
+                return (false, retidas);
+            }
+            finally
+            {
+                _fimUltimoCicloTicks = Environment.TickCount64;
+                if (ciclo != 0)
+                    _api.Comunicacao.ConcluirSincronizacao(contexto, ciclo,
+                        ok && _respostasDoCicloConfirmadas && FilaConfirmadaParaIndicador(contexto));
+                DefinirSincronizando(false);
+                _trava.Release();
+                if (PodeReexecutarNoFim() && Interlocked.Exchange(ref _pedido, 0) == 1)
+                    _ = Task.Run(() => SincronizarAsync());
+            }
+        }
 
         public async Task<bool> SincronizarAposTrocaAsync()
         {
