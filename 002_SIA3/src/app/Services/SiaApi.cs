@@ -15,7 +15,7 @@ namespace SIA3.Services;
 /// </summary>
 public sealed class SiaApi
 {
-    public const string BaseUrl = "https://servidor.example/api/sia/v1";
+    public static readonly string BaseUrl = Environment.GetEnvironmentVariable("SIA_API_URL") ?? "https://servidor.example/api/sia/v1";
 
     /// <summary>Disparado quando a sessão deixa de valer (aparelho revogado, etc.).</summary>
     public event Action<string>? SessaoPerdida;
