@@ -463,7 +463,7 @@ END;
                 {
                     _falhasSeguidas++;
                     if (_falhaDescida != null)
-                        UltimoErro = _descidaSemConexao ? null : _falhaDescida;
+                        UltimoErro = _descidaSemConexao ? null : string.IsNullOrWhiteSpace(UltimoErro) ? _falhaDescida : UltimoErro;
                 }
                 return (ok, retidas);
             }
