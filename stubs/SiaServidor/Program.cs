@@ -76,6 +76,9 @@ public sealed class Estado
     public readonly Dictionary<string, Conta> Contas = new(StringComparer.OrdinalIgnoreCase);
     public readonly Dictionary<string, Sessao> Tokens = new();
     public int TamanhoPagina = 200, LimiteEspacos = 3, QuotaVoz = 5000;
+    // A voz padrão (no lugar do Google): quantos pedidos chegaram, e se está fora do ar.
+    public int PedidosVozPadrao;
+    public bool VozPadraoFora;
     private long _seq;
 
     public long Novo() => Interlocked.Increment(ref _seq);
@@ -451,7 +454,11 @@ public static class Servidor
 
         // ------------------------------------------------------------ voz padrão (no lugar do Google)
         app.MapGet("/translate_tts", async (string q, string? tl) =>
-            await Falar(q, (tl ?? "pt-BR").ToLowerInvariant()) is { } wav ? Results.Bytes(wav, "audio/wav") : Results.StatusCode(502));
+        {
+            Interlocked.Increment(ref estado.PedidosVozPadrao);
+            return !estado.VozPadraoFora && await Falar(q, (tl ?? "pt-BR").ToLowerInvariant()) is { } wav
+                ? Results.Bytes(wav, "audio/wav") : Results.StatusCode(503);
+        });
         return app;
     }
 

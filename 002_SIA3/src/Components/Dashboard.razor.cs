@@ -446,7 +446,7 @@ namespace SIA3
                     await InvokeAsync(StateHasChanged);
                     try
                     {
-                        var rg = await Player.TocarRegistroAsync("eleven", compVozId, "", Mensagem.Trim(), nomeVoz: compVozNome);
+                        var rg = await Player.TocarRegistroAsync("eleven", compVozId, "", Mensagem.Trim(), vozNome: compVozNome);
                         ExibirResultadoAudio(acao, rg);
                     }
                     catch (Exception ex) { ExibirFalhaAudio(acao, ex); }

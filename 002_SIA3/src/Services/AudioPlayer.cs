@@ -1,10 +1,13 @@
 using System;
+using System.Globalization;
 using System.Linq;
 using System.Net.Http;
 using System.Security.Cryptography;
 using System.Text.Json;
 using System.Text.RegularExpressions;
+using NAudio.CoreAudioApi;
 using NAudio.Wave;
+using NAudio.Wave.SampleProviders;
 
 namespace SIA3.Services;
 
@@ -143,12 +146,495 @@ internal sealed class EqualizerSampleProvider : ISampleProvider
     }
 }
 
-// Motor de voz do SIA: uma instância para o processo, uma fala por vez.
-public sealed partial class AudioPlayer
+// Motor de voz do SIA: uma instância para o processo, uma fala por vez (quem chega
+// aguarda a vez). Enquanto fala, abaixa a música e o volume dos outros programas.
+public sealed class AudioPlayer
 {
-    // Voz padrão: "Google pt-BR (gratuito)", em partes de até 180 caracteres.
-    private const string GoogleVoz = "pt-BR", GoogleModelo = "gtx", GoogleIdioma = "pt-BR";
+    // Saída de som: o WaveOut do Windows. Um dispositivo substituto entra no lugar fora dele.
+    public static Func<IWavePlayer> CriarSaida { get; set; } = () => new WaveOutEvent();
+
+    // Voz padrão: o serviço gratuito de fala do Google ("Google pt-BR"), em partes de até 180
+    // caracteres. O endereço é configurável (SIA_TTS_URL).
+    private static readonly string UrlVozPadrao =
+        Environment.GetEnvironmentVariable("SIA_TTS_URL") ?? "https://translate.google.com/translate_tts";
+    private const string GoogleVoz = "pt-BR", GoogleModelo = "gtx", GoogleIdioma = "pt-BR", VozGoogleNome = "Google pt-BR";
     private const int GoogleMaxChars = 180;
+    private const string ElevenModelo = "eleven_multilingual_v2", ElevenIdioma = "pt";
+    private const string DetalheBloqueado = "Vozes AI indisponíveis para este texto — o SIA usa a voz padrão";
+    private static readonly HttpClient Http = new() { Timeout = TimeSpan.FromSeconds(15) };
+
+    private readonly MusicPlayer _musica;
+    private readonly SiaVoz _voz;
+    private readonly Licenca _lic;
+    private readonly SemaphoreSlim _vez = new(1, 1);
+    private CancellationTokenSource _parar = new();
+    private MedidorPicoVoz? _medidor;
+    // Quantos pedem o som abaixado agora (fala, microfone, prévia), e o volume de cada
+    // outro programa antes de abaixar.
+    private int _abaixados;
+    private bool _previa;
+    private readonly Dictionary<uint, float> _volumesOriginais = new();
+    private WaveInEvent? _mic;
+    private IWavePlayer? _micSaida;
+    private float _bass, _treble;
+
+    public AudioPlayer(MusicPlayer musica, SiaVoz voz, Licenca lic)
+    {
+        _musica = musica;
+        _voz = voz;
+        _lic = lic;
+        Carregar();
+        Database.ContaTrocada += Carregar;
+        Sincronizacao.ConfigRecebida += Carregar;
+    }
+
+    public float Gain { get; set; } = 1f;
+    public float Velocidade { get; set; } = 1f;
+    public string VozNome { get; set; } = "google";
+    public float DuckVol { get; set; } = 0.2f;
+    public int DuckFadeMs { get; set; } = 500;
+    public string VozPadraoProvedor { get; set; } = "google";
+    public string VozPadraoElevenId { get; private set; } = "";
+    public string VozPadraoElevenNome { get; private set; } = "";
+    public string VozPadraoAiDispensadaId { get; set; } = "";
+    public bool MicAoVivo { get; private set; }
+
+    // Grave e agudo valem para a próxima fala e ficam salvos na hora.
+    public float BassDb
+    {
+        get => _bass;
+        set { _bass = Math.Clamp(value, -12f, 12f); Database.SetConfig("eq_grave", _bass.ToString(CultureInfo.InvariantCulture)); }
+    }
+    public float TrebleDb
+    {
+        get => _treble;
+        set { _treble = Math.Clamp(value, -12f, 12f); Database.SetConfig("eq_agudo", _treble.ToString(CultureInfo.InvariantCulture)); }
+    }
+
+    public double NivelVozDbfs => _medidor?.NivelDbfs ?? double.NegativeInfinity;
+
+    // A voz padrão deste computador ainda é uma Voz AI de versão anterior (e não foi dispensada aqui).
+    public bool VozPadraoLegadaAi => VozPadraoProvedor == "eleven" && VozPadraoElevenId != ""
+                                     && VozPadraoElevenId != VozPadraoAiDispensadaId;
+    // A voz padrão foi trocada neste computador numa versão anterior (uma voz do Windows).
+    public bool VozPadraoLegadaLocal => !VozPadraoLegadaAi && VozNome != "" && VozNome != "google";
+    public bool VozGoogleEmUso => !VozPadraoLegadaAi && !VozPadraoLegadaLocal;
+
+    public string DescricaoVozPadrao()
+        => VozPadraoLegadaAi ? "Voz AI " + (VozPadraoElevenNome != "" ? VozPadraoElevenNome : VozPadraoElevenId)
+         : VozPadraoLegadaLocal ? "voz escolhida neste computador"
+         : "voz do SIA";
+
+    // Lê as configurações da conta aberta (no início, na troca de conta e quando a descida traz config).
+    private void Carregar()
+    {
+        try
+        {
+            float Num(string chave, float padrao) => float.TryParse(Database.GetConfig(chave, ""), NumberStyles.Float,
+                CultureInfo.InvariantCulture, out var v) ? v : padrao;
+            Velocidade = Math.Clamp(Num("voz_velocidade", 100) / 100f, 0.5f, 1.5f);
+            DuckVol = Math.Clamp(Num("duckvol", 20) / 100f, 0f, 1f);
+            DuckFadeMs = (int)Math.Clamp(Num("duckfade", 500), 0, 5000);
+            _bass = Math.Clamp(Num("eq_grave", 0), -12f, 12f);
+            _treble = Math.Clamp(Num("eq_agudo", 0), -12f, 12f);
+            VozNome = Database.GetConfig("voz", "google");
+            VozPadraoProvedor = Database.GetConfig("voz_padrao_provedor", "google");
+            VozPadraoElevenId = Database.GetConfig("voz_padrao_eleven_id", "");
+            VozPadraoElevenNome = Database.GetConfig("voz_padrao_eleven_nome", "");
+            VozPadraoAiDispensadaId = Database.GetConfig("voz_padrao_ai_dispensada", "");
+        }
+        catch { }
+    }
+
+    // ================================================================ reprodução
+
+    /// Fala ou toca um aviso/anúncio pela fonte dele; padraoLocal é o número de repetições.
+    public async Task<ResultadoAudio> TocarRegistroAsync(string fonte, string vozId, string audioArquivo, string texto,
+        int padraoLocal = 1, string vozNome = "", string tipoRegistro = "", long registroId = 0,
+        SessaoLocal.Contexto? contexto = null)
+    {
+        int vezes = Math.Max(1, padraoLocal);
+        if (contexto is { Atual: false })
+            return new ResultadoAudio(SaidaAudio.Cancelado, "a conta mudou antes de falar");
+        if (fonte == "arquivo")
+        {
+            var caminho = AudioImport.CaminhoCompleto(audioArquivo);
+            byte[]? bytes = File.Exists(caminho) ? File.ReadAllBytes(caminho) : null;
+            if (bytes == null && registroId > 0 && Database.GetAudioRegistro(tipoRegistro, registroId) is { Origem: "importado" } reg)
+                bytes = AudioStore.LerDefinitivo(reg);
+            if (bytes != null)
+                return await TocarAsync(new[] { bytes }, vezes, SaidaAudio.ArquivoTocado);
+            var r = await FalarPadraoAsync(texto, vezes, contexto);
+            return new ResultadoAudio(r.Saida, "arquivo de áudio não encontrado" + (r.Motivo != "" ? "; " + r.Motivo : ""), arquivoNaoTocou: true);
+        }
+        if (fonte == "eleven" && !string.IsNullOrWhiteSpace(vozId))
+        {
+            var (audio, motivo) = await AudioElevenAsync(texto, vozId, vozNome, tipoRegistro, registroId, contexto);
+            if (audio != null)
+                return await TocarAsync(new[] { audio }, vezes, SaidaAudio.ElevenTocado);
+            var r = await FalarPadraoAsync(texto, vezes, contexto);
+            return new ResultadoAudio(r.Saida, motivo + (r.Motivo != "" ? "; " + r.Motivo : ""));
+        }
+        return await FalarPadraoAsync(texto, vezes, contexto);
+    }
+
+    /// Aviso rápido (Tocar mensagem, SOS): a voz padrão, com a música abaixada.
+    public Task<ResultadoAudio> AvisarAsync(string texto) => FalarPadraoAsync(texto, 1, null);
+
+    /// A voz do celular: WAV que chegou na descida.
+    public async Task<ResultadoAudio> PlayVozBytesAsync(byte[] bytes, int repeticoes = 1, SessaoLocal.Contexto? contexto = null)
+    {
+        if (contexto is { Atual: false })
+            return new ResultadoAudio(SaidaAudio.Cancelado, "a conta mudou antes de tocar");
+        return await TocarAsync(new[] { bytes }, Math.Max(1, repeticoes), SaidaAudio.ArquivoTocado);
+    }
+
+    /// Prévia de um arquivo importado: termina quando o som termina; erro vira exceção.
+    public async Task PlayFileAsync(string caminhoCompleto)
+    {
+        var r = await TocarAsync(new[] { File.ReadAllBytes(caminhoCompleto) }, 1, SaidaAudio.ArquivoTocado);
+        if (r.Saida == SaidaAudio.Falhou) throw new InvalidOperationException(r.Motivo);
+    }
+
+    public void Stop()
+    {
+        var antigo = Interlocked.Exchange(ref _parar, new CancellationTokenSource());
+        antigo.Cancel();
+    }
+
+    // A voz padrão: Voz AI antiga já pronta, voz do Windows escolhida antes, ou o Google
+    // (cache ou download); sem ele, a voz de reserva do Windows; sem ela, um bipe.
+    private async Task<ResultadoAudio> FalarPadraoAsync(string texto, int vezes, SessaoLocal.Contexto? contexto)
+    {
+        if (VozPadraoLegadaAi && AudioStore.LerCache(AudioStore.ChaveCache("eleven", VozPadraoElevenId, ElevenModelo, ElevenIdioma, texto)) is { } pronto)
+            return await TocarAsync(new[] { pronto }, vezes, SaidaAudio.VozElevenPadraoTocada);
+        string motivo = "";
+        if (!VozPadraoLegadaLocal)
+        {
+            var (partes, erro) = await PartesGoogleAsync(texto, contexto);
+            if (partes != null)
+                return await TocarAsync(partes, vezes, SaidaAudio.VozGoogleTocada);
+            motivo = "voz Google indisponível (" + erro + ")";
+        }
+        if (VozWindows(texto, VozPadraoLegadaLocal ? VozNome : "") is { } wav)
+            return await TocarAsync(new[] { wav }, vezes, SaidaAudio.VozWindowsTocada, motivo);
+        var bipe = await TocarAsync(new[] { Bipe() }, 1, SaidaAudio.ApenasBipe, motivo + "; sem vozes do Windows");
+        return bipe.Saida == SaidaAudio.ApenasBipe ? bipe : new ResultadoAudio(SaidaAudio.Falhou, bipe.Motivo);
+    }
+
+    // As partes do texto na voz Google: do cache ou baixadas (e guardadas). Null se faltar alguma.
+    private async Task<(List<byte[]>? partes, string erro)> PartesGoogleAsync(string texto, SessaoLocal.Contexto? contexto)
+    {
+        var partes = new List<byte[]>();
+        bool baixou = false;
+        foreach (var parte in DividirTextoTts(texto, GoogleMaxChars))
+        {
+            string chave = AudioStore.ChaveCache("google", GoogleVoz, GoogleModelo, GoogleIdioma, parte);
+            var audio = AudioStore.LerCache(chave);
+            if (audio == null)
+            {
+                try { audio = await BaixarGoogleAsync(parte); }
+                catch (Exception ex) { return (null, ex.Message); }
+                if (contexto is { Atual: false }) return (null, "a conta mudou");
+                AudioStore.SalvarCache(chave, audio);
+                baixou = true;
+            }
+            partes.Add(audio);
+        }
+        if (partes.Count == 0) return (null, "texto vazio");
+        Database.RegistraGeracao("padrao", VozGoogleNome, texto.Length, baixou ? "Google" : "Cache");
+        return (partes, "");
+    }
+
+    private static async Task<byte[]> BaixarGoogleAsync(string parte)
+    {
+        var url = $"{UrlVozPadrao}?ie=UTF-8&client=tw-ob&tl={GoogleIdioma}&q={Uri.EscapeDataString(parte)}";
+        var bytes = await Http.GetByteArrayAsync(url);
+        if (bytes.Length < 64) throw new InvalidDataException("áudio vazio do Google");
+        return bytes;
+    }
+
+    // O áudio da Voz AI do registro: o salvo dele, o cache, ou uma geração nova se o plano permitir.
+    private async Task<(byte[]? audio, string motivo)> AudioElevenAsync(string texto, string vozId, string vozNome,
+        string tipo, long id, SessaoLocal.Contexto? contexto)
+    {
+        string chave = AudioStore.ChaveCache("eleven", vozId, ElevenModelo, ElevenIdioma, texto);
+        string voz = vozNome != "" ? vozNome : vozId;
+        byte[]? audio = null;
+        string origem, detalhe = "";
+        if (id > 0 && Database.GetAudioRegistro(tipo, id) is { } reg && reg.Chave == chave && AudioStore.LerDefinitivo(reg) is { } salvo)
+            (audio, origem) = (salvo, "Salvo");
+        else if (AudioStore.LerCache(chave) is { } cache)
+            (audio, origem) = (cache, "Cache");
+        else if (_lic.AiVoiceEnabled != true)
+            (origem, detalhe) = ("Bloqueado", DetalheBloqueado);
+        else
+        {
+            var g = await _voz.GerarAsync(texto, vozId, contexto);
+            audio = g.Ok ? await _voz.BaixarAudioAsync(g.Id, contexto) : null;
+            (origem, detalhe) = audio != null ? ("ElevenLabs", "") : ("Falhou", g.Erro ?? "");
+            if (audio != null)
+            {
+                AudioStore.SalvarCache(chave, audio);
+                if (id > 0) AudioStore.SalvarDefinitivo(RegistroEleven(tipo, id, vozId, vozNome, texto, chave, audio));
+            }
+        }
+        Database.RegistraGeracao(tipo, voz, texto.Length, origem, detalhe);
+        return (audio, audio != null ? "" : origem == "Bloqueado" ? DetalheBloqueado : "voz ElevenLabs falhou: " + detalhe);
+    }
+
+    private static Database.AudioRegistro RegistroEleven(string tipo, long id, string vozId, string vozNome, string texto, string chave, byte[] audio)
+        => new() { TipoRegistro = tipo, RegistroId = id, Nome = vozNome, Origem = "elevenlabs", Provedor = "eleven", VoiceId = vozId,
+                   Modelo = ElevenModelo, Idioma = ElevenIdioma, Texto = texto, Formato = "mp3", Chave = chave, Mp3 = audio };
+
+    /// Guarda o áudio do registro na hora em que ele é salvo.
+    public async Task SalvarAudioDefinitivoAsync(string tipoRegistro, long registroId, string fonte, string vozId,
+        string vozNome, string mensagem, string audioArquivo)
+    {
+        try
+        {
+            if (fonte == "eleven")
+                await AudioElevenAsync(mensagem, vozId, vozNome, tipoRegistro, registroId, null);
+            else if (fonte == "arquivo" && File.Exists(AudioImport.CaminhoCompleto(audioArquivo)))
+                AudioStore.SalvarDefinitivo(new Database.AudioRegistro
+                {
+                    TipoRegistro = tipoRegistro, RegistroId = registroId, Nome = vozNome, Origem = "importado",
+                    Formato = Path.GetExtension(audioArquivo).TrimStart('.'), Mp3 = File.ReadAllBytes(AudioImport.CaminhoCompleto(audioArquivo)),
+                });
+            else
+            {
+                // A voz padrão acompanha a conta: nada definitivo, só o cache pronto.
+                AudioStore.RemoveDefinitivo(tipoRegistro, registroId);
+                await PreGerarGoogleAsync(new[] { mensagem });
+            }
+        }
+        catch { }
+    }
+
+    /// Enche o cache da voz padrão com as partes que faltam; para na primeira falha de rede.
+    public async Task PreGerarGoogleAsync(IEnumerable<string> textos)
+    {
+        foreach (var parte in textos.Where(t => !string.IsNullOrWhiteSpace(t)).SelectMany(t => DividirTextoTts(t, GoogleMaxChars)).Distinct())
+        {
+            string chave = AudioStore.ChaveCache("google", GoogleVoz, GoogleModelo, GoogleIdioma, parte);
+            if (File.Exists(AudioStore.CaminhoCache(chave))) continue;
+            try { AudioStore.SalvarCache(chave, await BaixarGoogleAsync(parte)); }
+            catch { return; }
+        }
+    }
+
+    // A voz de reserva do Windows (SAPI), em WAV; null sem vozes ou fora do Windows.
+    private static byte[]? VozWindows(string texto, string nome)
+    {
+        try
+        {
+            using var sintese = new System.Speech.Synthesis.SpeechSynthesizer();
+            var vozes = sintese.GetInstalledVoices().Where(v => v.Enabled).Select(v => v.VoiceInfo).ToList();
+            var voz = vozes.FirstOrDefault(v => v.Name == nome) ?? vozes.FirstOrDefault(v => v.Culture.Name == "pt-BR") ?? vozes.FirstOrDefault();
+            if (voz == null) return null;
+            sintese.SelectVoice(voz.Name);
+            using var ms = new MemoryStream();
+            sintese.SetOutputToWaveStream(ms);
+            sintese.Speak(texto);
+            sintese.SetOutputToNull();
+            return ms.ToArray();
+        }
+        catch { return null; }
+    }
+
+    private static byte[] Bipe()
+    {
+        var sinal = new SignalGenerator(44100, 1) { Type = SignalGeneratorType.Sin, Frequency = 880, Gain = 0.2 }
+            .Take(TimeSpan.FromMilliseconds(300));
+        using var ms = new MemoryStream();
+        WaveFileWriter.WriteWavFileToStream(ms, sinal.ToWaveProvider16());
+        return ms.ToArray();
+    }
+
+    // Toca os clipes em ordem, "vezes" vezes, na vez de cada um e com o som dos outros abaixado.
+    private async Task<ResultadoAudio> TocarAsync(IReadOnlyList<byte[]> clipes, int vezes, SaidaAudio saida, string motivo = "")
+    {
+        await _vez.WaitAsync();
+        var parar = _parar.Token;
+        await AbaixarAsync();
+        try
+        {
+            for (int i = 0; i < vezes; i++)
+                foreach (var clipe in clipes)
+                {
+                    if (parar.IsCancellationRequested) return new ResultadoAudio(SaidaAudio.Cancelado, motivo);
+                    await TocarClipeAsync(clipe, parar);
+                }
+            return new ResultadoAudio(parar.IsCancellationRequested ? SaidaAudio.Cancelado : saida, motivo);
+        }
+        catch (Exception ex)
+        {
+            return new ResultadoAudio(SaidaAudio.Falhou, (motivo != "" ? motivo + "; " : "") + ex.Message);
+        }
+        finally
+        {
+            await SubirAsync();
+            _vez.Release();
+        }
+    }
+
+    private async Task TocarClipeAsync(byte[] clipe, CancellationToken parar)
+    {
+        using var leitor = AbrirLeitor(clipe);
+        var medidor = new MedidorPicoVoz();
+        _medidor = medidor;
+        using var saida = CriarSaida();
+        var fim = new TaskCompletionSource(TaskCreationOptions.RunContinuationsAsynchronously);
+        saida.PlaybackStopped += (_, e) => { if (e.Exception != null) fim.TrySetException(e.Exception); else fim.TrySetResult(); };
+        saida.Init(Cadeia(leitor.ToSampleProvider(), medidor));
+        saida.Play();
+        using (parar.Register(() => saida.Stop()))
+            await fim.Task;
+        medidor.Encerrar();
+    }
+
+    // WAV ou MP3, pelo cabeçalho.
+    private static WaveStream AbrirLeitor(byte[] audio)
+    {
+        var ms = new MemoryStream(audio);
+        return audio.Length > 4 && audio[0] == 'R' && audio[1] == 'I' && audio[2] == 'F' && audio[3] == 'F'
+            ? new WaveFileReader(ms) : new Mp3FileReader(ms);
+    }
+
+    // Volume → velocidade → grave/agudo (que limita em ±1) → medidor → saída.
+    private ISampleProvider Cadeia(ISampleProvider fonte, MedidorPicoVoz medidor)
+    {
+        ISampleProvider s = new VolumeSampleProvider(fonte) { Volume = Gain };
+        float v = Velocidade;
+        if (Math.Abs(v - 1f) > 0.01f)
+        {
+            // Reamostra para tocar mais rápido (ou devagar) e devolve o tom com o pitch shift.
+            int taxa = s.WaveFormat.SampleRate;
+            s = new SmbPitchShiftingSampleProvider(new TaxaDeclarada(new WdlResamplingSampleProvider(s, (int)(taxa / v)), taxa))
+            { PitchFactor = 1f / v };
+        }
+        return new MedidorVozSampleProvider(new EqualizerSampleProvider(s, BassDb, TrebleDb), medidor);
+    }
+
+    private sealed class TaxaDeclarada(ISampleProvider origem, int taxa) : ISampleProvider
+    {
+        public WaveFormat WaveFormat { get; } = WaveFormat.CreateIeeeFloatWaveFormat(taxa, origem.WaveFormat.Channels);
+        public int Read(Span<float> buffer) => origem.Read(buffer);
+    }
+
+    // ================================================================ microfone ao vivo
+
+    /// Liga o microfone na saída (com volume, grave/agudo e medidor). Null = ligado; senão, o motivo.
+    public string? LigarMic()
+    {
+        if (MicAoVivo) return null;
+        try
+        {
+            if (WaveIn.DeviceCount == 0) return "nenhum microfone encontrado neste computador";
+            var mic = new WaveInEvent { WaveFormat = new WaveFormat(48000, 16, 1), BufferMilliseconds = 50 };
+            var buffer = new BufferedWaveProvider(mic.WaveFormat) { DiscardOnBufferOverflow = true };
+            mic.DataAvailable += (_, e) => buffer.AddSamples(e.Buffer, 0, e.BytesRecorded);
+            var saida = CriarSaida();
+            _medidor = new MedidorPicoVoz();
+            saida.Init(Cadeia(buffer.ToSampleProvider(), _medidor));
+            mic.StartRecording();
+            saida.Play();
+            (_mic, _micSaida, MicAoVivo) = (mic, saida, true);
+            _ = AbaixarAsync();
+            return null;
+        }
+        catch (NAudio.MmException)
+        {
+            return "o Windows não liberou o microfone (privacidade do Windows ou outro programa usando)";
+        }
+        catch (Exception ex) { return ex.Message; }
+    }
+
+    public void DesligarMic()
+    {
+        if (!MicAoVivo) return;
+        try { _mic?.StopRecording(); _mic?.Dispose(); _micSaida?.Stop(); _micSaida?.Dispose(); } catch { }
+        (_mic, _micSaida, MicAoVivo) = (null, null, false);
+        _medidor?.Encerrar();
+        _ = SubirAsync();
+    }
+
+    // ================================================================ som dos outros
+
+    public void PreviewDucking(bool ligar)
+    {
+        if (ligar == _previa) return;
+        _previa = ligar;
+        _ = ligar ? AbaixarAsync() : SubirAsync();
+    }
+
+    /// O nível mudou na tela: o que já está abaixado vai direto para o nível novo.
+    public void AplicaDuckAoVivo()
+    {
+        if (Volatile.Read(ref _abaixados) == 0) return;
+        _musica.Duck(DuckVol);
+        _ = Task.Run(() => VolumeDosOutros(DuckVol, 0));
+    }
+
+    /// Fechamento: devolve na hora o volume dos outros programas e da música.
+    public void RestaurarVolumesAoEncerrar()
+    {
+        DesligarMic();
+        Interlocked.Exchange(ref _abaixados, 0);
+        try { _musica.Unduck(); } catch { }
+        VolumeDosOutros(1f, 0);
+    }
+
+    private Task AbaixarAsync()
+    {
+        if (Interlocked.Increment(ref _abaixados) != 1) return Task.CompletedTask;
+        _musica.Duck(DuckVol);
+        return Task.Run(() => VolumeDosOutros(DuckVol, DuckFadeMs));
+    }
+
+    private Task SubirAsync()
+    {
+        if (Interlocked.Decrement(ref _abaixados) != 0) return Task.CompletedTask;
+        _musica.Unduck();
+        return Task.Run(() => VolumeDosOutros(1f, DuckFadeMs));
+    }
+
+    // Leva o volume de cada outro programa (sessões WASAPI) a fator × o volume de antes, em
+    // degraus de 20 ms ao longo de ms. Fator 1 devolve e esquece os volumes guardados.
+    private void VolumeDosOutros(float fator, int ms)
+    {
+        try
+        {
+            using var dispositivos = new MMDeviceEnumerator();
+            using var saida = dispositivos.GetDefaultAudioEndpoint(DataFlow.Render, Role.Multimedia);
+            var gerente = saida.AudioSessionManager;
+            gerente.RefreshSessions();
+            var rampas = new List<(SimpleAudioVolume vol, float de, float para)>();
+            lock (_volumesOriginais)
+                for (int i = 0; i < gerente.Sessions.Count; i++)
+                {
+                    var sessao = gerente.Sessions[i];
+                    if (sessao.IsSystemSoundsSession || sessao.GetProcessID == (uint)Environment.ProcessId) continue;
+                    var vol = sessao.SimpleAudioVolume;
+                    if (!_volumesOriginais.TryGetValue(sessao.GetProcessID, out var original))
+                    {
+                        if (fator >= 1f) continue;
+                        _volumesOriginais[sessao.GetProcessID] = original = vol.Volume;
+                    }
+                    rampas.Add((vol, vol.Volume, original * fator));
+                }
+            int passos = Math.Max(1, ms / 20);
+            for (int p = 1; p <= passos; p++)
+            {
+                foreach (var (vol, de, para) in rampas) vol.Volume = de + (para - de) * p / passos;
+                if (p < passos) Thread.Sleep(20);
+            }
+            if (fator >= 1f) lock (_volumesOriginais) _volumesOriginais.Clear();
+        }
+        catch { /* sem WASAPI (fora do Windows ou sem placa de som): nada a abaixar */ }
+    }
+
+    // ================================================================ texto
 
     /// Partes de no máximo maxChars caracteres, na ordem: corta no fim de frase,
     /// depois na vírgula, depois no espaço; só palavra maior que o limite é partida.
