@@ -26,7 +26,7 @@ public class AudioTests : IDisposable
         var (api, _) = await Entrar();
         var lic = new Licenca(api);
         await lic.ConsultarAsync();
-        return (new AudioPlayer(new MusicPlayer(new Licenca(api)), new SiaVoz(api), lic), api);
+        return (new AudioPlayer(new MusicPlayer(new Licenca(api)), new StreamingController(), new SiaVoz(api), lic), api);
     }
 
     private static Task Chamar(object alvo, string metodo, params object[] args)

@@ -232,7 +232,7 @@ public class Raiz : ComponentBase, IDisposable
 
         bool entrou = await Auth.RetomarAsync();
         _semConexao = !entrou && Auth.SemConexao;
-        _carregando = false;
+        _carregando = _semConexao;
         if (entrou)
         {
             Sync.Iniciar();

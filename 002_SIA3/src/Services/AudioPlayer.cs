@@ -164,6 +164,7 @@ public sealed class AudioPlayer
     private static readonly HttpClient Http = new() { Timeout = TimeSpan.FromSeconds(15) };
 
     private readonly MusicPlayer _musica;
+    private readonly StreamingController _streaming;
     private readonly SiaVoz _voz;
     private readonly Licenca _lic;
     private readonly SemaphoreSlim _vez = new(1, 1);
@@ -178,9 +179,10 @@ public sealed class AudioPlayer
     private IWavePlayer? _micSaida;
     private float _bass, _treble;
 
-    public AudioPlayer(MusicPlayer musica, SiaVoz voz, Licenca lic)
+    public AudioPlayer(MusicPlayer musica, StreamingController streaming, SiaVoz voz, Licenca lic)
     {
         _musica = musica;
+        _streaming = streaming;
         _voz = voz;
         _lic = lic;
         Carregar();
@@ -572,7 +574,7 @@ public sealed class AudioPlayer
     public void AplicaDuckAoVivo()
     {
         if (Volatile.Read(ref _abaixados) == 0) return;
-        _musica.Duck(DuckVol);
+        Musica(true);
         _ = Task.Run(() => VolumeDosOutros(DuckVol, 0));
     }
 
@@ -581,22 +583,29 @@ public sealed class AudioPlayer
     {
         DesligarMic();
         Interlocked.Exchange(ref _abaixados, 0);
-        try { _musica.Unduck(); } catch { }
+        Musica(false);
         VolumeDosOutros(1f, 0);
     }
 
     private Task AbaixarAsync()
     {
         if (Interlocked.Increment(ref _abaixados) != 1) return Task.CompletedTask;
-        _musica.Duck(DuckVol);
+        Musica(true);
         return Task.Run(() => VolumeDosOutros(DuckVol, DuckFadeMs));
     }
 
     private Task SubirAsync()
     {
         if (Interlocked.Decrement(ref _abaixados) != 0) return Task.CompletedTask;
-        _musica.Unduck();
+        Musica(false);
         return Task.Run(() => VolumeDosOutros(1f, DuckFadeMs));
+    }
+
+    // A playlist e a janela de streaming, que tocam dentro do SIA, descem (ou voltam) juntas.
+    private void Musica(bool abaixar)
+    {
+        try { if (abaixar) _musica.Duck(DuckVol); else _musica.Unduck(); } catch { }
+        try { if (abaixar) _streaming.Duck(DuckVol); else _streaming.Unduck(); } catch { }
     }
 
     // Leva o volume de cada outro programa (sessões WASAPI) a fator × o volume de antes, em
