@@ -79,6 +79,8 @@ public sealed class Estado
     // A voz padrão (no lugar do Google): quantos pedidos chegaram, e se está fora do ar.
     public int PedidosVozPadrao;
     public bool VozPadraoFora;
+    // Servidor fora do ar: toda conexão cai sem resposta.
+    public bool ForaDoAr;
     private long _seq;
 
     public long Novo() => Interlocked.Increment(ref _seq);
@@ -137,6 +139,7 @@ public static class Servidor
     public static WebApplication Criar(string[] args, Estado estado)
     {
         var app = WebApplication.CreateBuilder(args).Build();
+        app.Use(async (ctx, proximo) => { if (estado.ForaDoAr) ctx.Abort(); else await proximo(); });
         var api = app.MapGroup("/api/sia/v1");
         var t = estado.Trava;
 

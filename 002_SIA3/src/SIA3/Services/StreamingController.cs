@@ -8,23 +8,25 @@ public sealed class StreamingController
 {
     private StreamingWindow? _janela;
 
-    public bool Aberto => _janela != null;
+    public bool Aberto { get; private set; }
     public string Servico { get; private set; } = "";
     public event Action? OnChanged;
 
     public void Abrir(string servico, string url) => NaInterface(() =>
     {
         // Um serviço por vez: com outro aberto, ele volta para a frente.
-        if (_janela != null) { Mostrar(); return; }
+        if (Aberto) { Mostrar(); return; }
         var janela = new StreamingWindow(this);
         janela.Closed += (_, _) =>
         {
             if (_janela != janela) return;
             _janela = null;
+            Aberto = false;
             Servico = "";
             OnChanged?.Invoke();
         };
         _janela = janela;
+        Aberto = true;
         Servico = servico;
         janela.Navegar(servico, url);
         janela.Show();
