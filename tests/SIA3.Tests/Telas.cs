@@ -11,6 +11,7 @@ public static class Telas
     public static BunitContext Novo()
     {
         AudioPlayer.CriarSaida = () => new SaidaSubstituta();
+        lock (SaidaSubstituta.Tocados) SaidaSubstituta.Tocados.Clear();
         Database.EnsureCreated();
         AudioStore.Inicializa();
         Sincronizacao.Inicializa();
@@ -35,5 +36,8 @@ public static class Telas
     }
 
     public static void Clicar<T>(this IRenderedComponent<T> tela, string texto) where T : Microsoft.AspNetCore.Components.IComponent
-        => tela.FindAll("button").First(b => b.TextContent.Contains(texto)).Click();
+    {
+        var botoes = tela.FindAll("button");
+        (botoes.FirstOrDefault(b => b.TextContent.Trim() == texto) ?? botoes.First(b => b.TextContent.Contains(texto))).Click();
+    }
 }

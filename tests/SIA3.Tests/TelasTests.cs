@@ -143,4 +143,176 @@ public class TelasTests : IDisposable
         Assert.Contains("reprodução interrompida", tela.Markup);
         Assert.Equal(3, SIA3.Stubs.SaidaSubstituta.Tocados.Count);
     }
+
+    private async Task<Sincronizacao> NoEspaco(int conta)
+    {
+        var espaco = (await Servico<SiaApi>().CriarEspacoAsync("Recepção")).Campo("espaco")!.Value.GetProperty("id").GetInt64();
+        var sync = Servico<Sincronizacao>();
+        sync.InformarEspaco(conta, espaco);
+        return sync;
+    }
+
+    private static AngleSharp.Dom.IElement Linha<T>(IRenderedComponent<T> tela, string nome) where T : Microsoft.AspNetCore.Components.IComponent
+        => tela.FindAll(".row-item").First(r => r.TextContent.Contains(nome));
+
+    [Fact]
+    public async Task Avisos_CriaTestaEditaExclui_EDesfazORecusado()
+    {
+        var conta = await EntrarComLicenca();
+        var sync = await NoEspaco(conta);
+        Servidor.GravarNoSite(conta, "aviso", null, new() { ["nome"] = "Anexo", ["mensagem"] = "Do site", ["fonte"] = "arquivo" },
+            Servidor.Conta(conta).Espacos.Single().Id);
+        await sync.SincronizarAsync();
+        var anexo = Database.GetAvisos().Single();
+        anexo.Mensagem = "Editado aqui";
+        Database.UpdateAviso(anexo);
+        await sync.SincronizarAsync();
+        var tela = _ctx.Render<AvisosView>();
+
+        tela.Find("input[placeholder^='Ex.:']").Change("Hidratação");
+        tela.Find("textarea[placeholder^='O que o SIA']").Change("Beba água");
+        tela.Clicar("Testar");
+        tela.WaitForAssertion(() => Assert.Single(SIA3.Stubs.SaidaSubstituta.Tocados));
+        tela.Clicar("Salvar aviso");
+        tela.WaitForAssertion(() => Assert.Contains("Hidratação", Linha(tela, "Hidratação").TextContent));
+
+        Linha(tela, "Hidratação").QuerySelector("button[title=Editar]")!.Click();
+        tela.Find("textarea[placeholder^='O que o SIA']").Change("Beba mais água");
+        tela.Clicar("Atualizar");
+        Assert.Equal("Beba mais água", Database.GetAvisos().Single(a => a.Nome == "Hidratação").Mensagem);
+
+        Linha(tela, "Hidratação").QuerySelector("button[title=Excluir]")!.Click();
+        tela.Clicar("Excluir");
+        tela.WaitForAssertion(() => Assert.DoesNotContain(Database.GetAvisos(), a => a.Nome == "Hidratação"));
+
+        Assert.Contains("Não enviado ao site", Linha(tela, "Anexo").TextContent);
+        tela.Clicar("Desfazer a alteração");
+        tela.Clicar("Desfazer");
+        tela.WaitForAssertion(() => Assert.Equal("Do site", Database.GetAvisos().Single().Mensagem), TimeSpan.FromSeconds(10));
+    }
+
+    [Fact]
+    public async Task Anuncios_CriaETesta_EEditarNoPainelAbreOAnuncio()
+    {
+        await EntrarComLicenca();
+        var anuncios = _ctx.Render<AnunciosView>();
+        anuncios.Find("input[placeholder^='Ex.:']").Change("Promoção");
+        anuncios.Find("input[type=time]").Change("23:58:00");
+        anuncios.Find("textarea[placeholder^='O que o SIA']").Change("Suco em dobro hoje.");
+        anuncios.Clicar("Testar");
+        anuncios.WaitForAssertion(() => Assert.Single(SIA3.Stubs.SaidaSubstituta.Tocados));
+        anuncios.Clicar("Salvar anúncio");
+        Assert.Equal("23:58", Database.GetAnuncios().Single().Horario);
+
+        var painel = _ctx.Render<Dashboard>();
+        painel.Find(".row-av").Click();
+        painel.Clicar("Editar");
+
+        painel.WaitForAssertion(() => Assert.Contains("Editar anúncio", painel.Markup));
+        Assert.Equal("Promoção", painel.Find("input[placeholder^='Ex.:']").GetAttribute("value"));
+    }
+
+    [Fact]
+    public async Task FonteECatalogo_ArquivoEVozesAIFicamBloqueadosPeloPlano()
+    {
+        await EntrarComLicenca();
+        var fonte = _ctx.Render<FonteAudioPicker>(p => p.Add(c => c.Fonte, "padrao").Add(c => c.TextoEstimativa, "Bom dia"));
+        Assert.True(fonte.Find("option[value=arquivo]").HasAttribute("disabled"));
+        Assert.True(fonte.Find("option[value=eleven]").HasAttribute("disabled"));
+        Assert.Contains("Arquivo de áudio:", fonte.Markup);
+
+        bool? visivel = null;
+        var catalogo = _ctx.Render<VozCatalogoModal>(p => p.Add(c => c.Visivel, true).Add(c => c.VisivelChanged, v => visivel = v));
+        Assert.Contains("As <b>Vozes AI</b> estão disponíveis nos planos <b>Pro</b> e <b>Pro Max</b>", catalogo.Markup);
+        catalogo.Clicar("Entendi");
+        Assert.False(visivel);
+    }
+
+    [Fact]
+    public async Task Musica_PlaylistAtrasDoPlano_EStreamingPedeAJanela()
+    {
+        await EntrarComLicenca();
+        var tela = _ctx.Render<MusicaView>();
+        Assert.Contains("Playlist própria disponível nos planos Pro e Pro Max", tela.Markup);
+        Assert.False(Servico<MusicPlayer>().Permitido);
+
+        // O botão chega ao StreamingController, que abre a janela do WPF (só existe no Windows).
+        var erro = Assert.ThrowsAny<FileNotFoundException>(() => tela.Find("button[title='Abrir Spotify no SIA']").Click());
+        Assert.Contains("StreamingController.Abrir", erro.StackTrace);
+    }
+
+    [Fact]
+    public async Task Relatorios_MostraTotaisHistoricoEAudiosGerados()
+    {
+        await EntrarComLicenca();
+        Database.AddAviso(new Aviso { Nome = "Toalha", Mensagem = "Use a toalha." });
+        var id = Database.AddAnuncio(new Anuncio { Nome = "Fechamento", Horario = "23:57", Mensagem = "Vamos fechar." });
+        var r = await Servico<AudioPlayer>().TocarRegistroAsync("padrao", "", "", "Vamos fechar.", 1, "", "anuncio", id);
+        Database.RegistraHistorico(id, "Fechamento", "23:57", r.EventoHistorico(), r.DetalhePublico);
+
+        var tela = _ctx.Render<RelatoriosView>();
+
+        Assert.Equal(new[] { "1", "1", "1", "23:57" }, tela.FindAll(".met-v").Select(m => m.TextContent));
+        Assert.Contains(">Executado<", tela.Markup);
+        Assert.Contains("Voz padrão", tela.Markup);
+        Assert.Contains("Gerado", tela.Markup);
+    }
+
+    [Fact]
+    public async Task Ajustes_SomCacheApelidoEspacoSairEVozPadrao()
+    {
+        var conta = await EntrarComLicenca();
+        await NoEspaco(conta);
+        await Servico<Licenca>().ConsultarAsync();
+        await Servico<Estacao>().CarregarAsync();
+        Database.SetConfig("voz", "Microsoft Maria");
+        Sincronizacao.Inicializa();
+        var player = Servico<AudioPlayer>();
+        player.VozNome = "Microsoft Maria";
+        await player.PreGerarGoogleAsync(new[] { "Texto sem dono." });
+        Database.PrimeiraSincronizacaoFeita();
+        bool pediuSair = false;
+        Servico<Autenticacao>().PedirSair += () => pediuSair = true;
+        var tela = _ctx.Render<AjustesView>();
+
+        tela.FindAll("input[type=range]")[0].Input("40");
+        tela.Clicar("Ouvir prévia (com música tocando)");
+        tela.FindAll("input[type=range]")[2].Input("5");
+        tela.FindAll("input[type=range]")[3].Input("-4");
+        Assert.Equal(("40", 0.4f, 5f, -4f), (Database.GetConfig("duckvol", ""), player.DuckVol, player.BassDb, player.TrebleDb));
+        tela.Clicar("Parar prévia");
+
+        tela.Find("input[type=number]").Change("7");
+        tela.Clicar("Limpar áudios temporários agora");
+        Assert.Equal("7", Database.GetConfig("audio_cache_dias", ""));
+        Assert.Contains("1 arquivo(s) removido(s)", tela.Markup);
+
+        tela.Find("input[maxlength='120']").Change("Balcão");
+        tela.Clicar("Salvar apelido");
+        tela.WaitForAssertion(() => Assert.Equal("Balcão", Servico<Estacao>().Este?.Apelido));
+
+        tela.Clicar("Voltar à voz padrão do SIA");
+        tela.Clicar("Voltar à voz padrão");
+        tela.WaitForAssertion(() => Assert.Equal("google", player.VozNome));
+
+        tela.Clicar("Trocar de espaço");
+        tela.WaitForAssertion(() => Assert.True(Servico<Estacao>().EscolhaAberta));
+        tela.Clicar("Sair da conta");
+        Assert.True(pediuSair);
+    }
+
+    [Fact]
+    public async Task Confirmacao_EEsperaDaPrimeiraSincronizacao()
+    {
+        var dialogo = _ctx.Render<Confirmacao>();
+        var resposta = dialogo.InvokeAsync(() => dialogo.Instance.PerguntarAsync("Excluir “Toalha”?", "Não tem volta.", "Excluir"));
+        dialogo.WaitForAssertion(() => Assert.Contains("Não tem volta.", dialogo.Markup));
+        dialogo.Clicar("Excluir");
+        Assert.True(await resposta);
+
+        await EntrarComLicenca();
+        var espera = _ctx.Render<SyncLoading>();
+        Assert.Contains("Buscando seus avisos e anúncios no servidor…", espera.Markup);
+        espera.WaitForAssertion(() => Assert.Contains("width:32%", espera.Markup));
+    }
 }
