@@ -1,4 +1,5 @@
 using Bunit;
+using Bunit.Rendering;
 using Microsoft.Extensions.DependencyInjection;
 using SIA3.Services;
 using SIA3.Stubs;
@@ -36,8 +37,18 @@ public static class Telas
     }
 
     public static void Clicar<T>(this IRenderedComponent<T> tela, string texto) where T : Microsoft.AspNetCore.Components.IComponent
+        => tela.Agir(() =>
+        {
+            var botoes = tela.FindAll("button");
+            (botoes.FirstOrDefault(b => b.TextContent.Trim() == texto) ?? botoes.First(b => b.TextContent.Contains(texto))).Click();
+        });
+
+    // A tela pode redesenhar entre achar o elemento e disparar o evento (respostas do servidor
+    // chegando): acha de novo.
+    public static void Agir<T>(this IRenderedComponent<T> tela, Action acao) where T : Microsoft.AspNetCore.Components.IComponent
     {
-        var botoes = tela.FindAll("button");
-        (botoes.FirstOrDefault(b => b.TextContent.Trim() == texto) ?? botoes.First(b => b.TextContent.Contains(texto))).Click();
+        for (var tentativa = 1; ; tentativa++)
+            try { acao(); return; }
+            catch (UnknownEventHandlerIdException) when (tentativa < 5) { }
     }
 }

@@ -43,8 +43,8 @@ public class TelasTests : IDisposable
         var raiz = _ctx.Render<Raiz>();
         raiz.WaitForAssertion(() => raiz.Find("input[type=email]"));
 
-        raiz.Find("input[type=email]").Input(email);
-        raiz.Find("input[type=password]").Input("senha");
+        raiz.Agir(() => raiz.Find("input[type=email]").Input(email));
+        raiz.Agir(() => raiz.Find("input[type=password]").Input("senha"));
         raiz.Clicar("Entrar");
         raiz.WaitForAssertion(() => Assert.Contains("Caixa", raiz.Markup));
         raiz.Clicar("Encerrar a outra sessão e entrar aqui");
@@ -89,7 +89,7 @@ public class TelasTests : IDisposable
         var tela = _ctx.Render<EstacaoView>();
 
         tela.WaitForAssertion(() => tela.Find("input.login-inp"));
-        tela.Find("input.login-inp").Input("Recepção");
+        tela.Agir(() => tela.Find("input.login-inp").Input("Recepção"));
         tela.Clicar("Criar e usar neste computador");
 
         tela.WaitForAssertion(() => Assert.True(Servico<Estacao>().EspacoAtualId > 0));
@@ -106,7 +106,7 @@ public class TelasTests : IDisposable
         var tela = _ctx.Render<EstacaoView>();
         tela.WaitForAssertion(() => Assert.Contains("Cozinha", tela.Markup));
 
-        tela.Find("button.est-item").Click();
+        tela.Agir(() => tela.Find("button.est-item").Click());
         tela.Clicar("Usar “Cozinha” neste computador");
         tela.WaitForAssertion(() => Assert.Contains("em uso por Caixa", tela.Markup));
         tela.Clicar("Tirar o outro computador e usar este espaço aqui");
@@ -125,7 +125,7 @@ public class TelasTests : IDisposable
         var tela = _ctx.Render<Dashboard>();
         Assert.Contains("Spinning", tela.Find(".row-av").TextContent);
 
-        tela.Find(".row-av").Click();
+        tela.Agir(() => tela.Find(".row-av").Click());
         tela.Clicar("Executar agora");
         tela.WaitForAssertion(() => Assert.Contains(Database.GetHistorico(10), h => h[2] == "Spinning" && h[3] == "EXECUTADO"));
 
@@ -136,7 +136,7 @@ public class TelasTests : IDisposable
         tela.WaitForAssertion(() => Assert.Contains(Database.GetHistorico(10), h => h[3] == "AVISO_CANCELAMENTO"));
         Assert.Contains("Cancelado", tela.Find(".row-av").TextContent);
 
-        tela.Find("textarea.ta").Input("Recepção fecha em dez minutos.");
+        tela.Agir(() => tela.Find("textarea.ta").Input("Recepção fecha em dez minutos."));
         tela.Clicar("Tocar mensagem");
         tela.WaitForAssertion(() => Assert.Contains("aviso concluído", tela.Markup));
         tela.Clicar("Parar");
@@ -169,19 +169,19 @@ public class TelasTests : IDisposable
         await sync.SincronizarAsync();
         var tela = _ctx.Render<AvisosView>();
 
-        tela.Find("input[placeholder^='Ex.:']").Change("Hidratação");
-        tela.Find("textarea[placeholder^='O que o SIA']").Change("Beba água");
+        tela.Agir(() => tela.Find("input[placeholder^='Ex.:']").Change("Hidratação"));
+        tela.Agir(() => tela.Find("textarea[placeholder^='O que o SIA']").Change("Beba água"));
         tela.Clicar("Testar");
         tela.WaitForAssertion(() => Assert.Single(SIA3.Stubs.SaidaSubstituta.Tocados));
         tela.Clicar("Salvar aviso");
         tela.WaitForAssertion(() => Assert.Contains("Hidratação", Linha(tela, "Hidratação").TextContent));
 
-        Linha(tela, "Hidratação").QuerySelector("button[title=Editar]")!.Click();
-        tela.Find("textarea[placeholder^='O que o SIA']").Change("Beba mais água");
+        tela.Agir(() => Linha(tela, "Hidratação").QuerySelector("button[title=Editar]")!.Click());
+        tela.Agir(() => tela.Find("textarea[placeholder^='O que o SIA']").Change("Beba mais água"));
         tela.Clicar("Atualizar");
         Assert.Equal("Beba mais água", Database.GetAvisos().Single(a => a.Nome == "Hidratação").Mensagem);
 
-        Linha(tela, "Hidratação").QuerySelector("button[title=Excluir]")!.Click();
+        tela.Agir(() => Linha(tela, "Hidratação").QuerySelector("button[title=Excluir]")!.Click());
         tela.Clicar("Excluir");
         tela.WaitForAssertion(() => Assert.DoesNotContain(Database.GetAvisos(), a => a.Nome == "Hidratação"));
 
@@ -196,16 +196,16 @@ public class TelasTests : IDisposable
     {
         await EntrarComLicenca();
         var anuncios = _ctx.Render<AnunciosView>();
-        anuncios.Find("input[placeholder^='Ex.:']").Change("Promoção");
-        anuncios.Find("input[type=time]").Change("23:58:00");
-        anuncios.Find("textarea[placeholder^='O que o SIA']").Change("Suco em dobro hoje.");
+        anuncios.Agir(() => anuncios.Find("input[placeholder^='Ex.:']").Change("Promoção"));
+        anuncios.Agir(() => anuncios.Find("input[type=time]").Change("23:58:00"));
+        anuncios.Agir(() => anuncios.Find("textarea[placeholder^='O que o SIA']").Change("Suco em dobro hoje."));
         anuncios.Clicar("Testar");
         anuncios.WaitForAssertion(() => Assert.Single(SIA3.Stubs.SaidaSubstituta.Tocados));
         anuncios.Clicar("Salvar anúncio");
         Assert.Equal("23:58", Database.GetAnuncios().Single().Horario);
 
         var painel = _ctx.Render<Dashboard>();
-        painel.Find(".row-av").Click();
+        painel.Agir(() => painel.Find(".row-av").Click());
         painel.Clicar("Editar");
 
         painel.WaitForAssertion(() => Assert.Contains("Editar anúncio", painel.Markup));
@@ -275,19 +275,19 @@ public class TelasTests : IDisposable
         Servico<Autenticacao>().PedirSair += () => pediuSair = true;
         var tela = _ctx.Render<AjustesView>();
 
-        tela.FindAll("input[type=range]")[0].Input("40");
+        tela.Agir(() => tela.FindAll("input[type=range]")[0].Input("40"));
         tela.Clicar("Ouvir prévia (com música tocando)");
-        tela.FindAll("input[type=range]")[2].Input("5");
-        tela.FindAll("input[type=range]")[3].Input("-4");
+        tela.Agir(() => tela.FindAll("input[type=range]")[2].Input("5"));
+        tela.Agir(() => tela.FindAll("input[type=range]")[3].Input("-4"));
         Assert.Equal(("40", 0.4f, 5f, -4f), (Database.GetConfig("duckvol", ""), player.DuckVol, player.BassDb, player.TrebleDb));
         tela.Clicar("Parar prévia");
 
-        tela.Find("input[type=number]").Change("7");
+        tela.Agir(() => tela.Find("input[type=number]").Change("7"));
         tela.Clicar("Limpar áudios temporários agora");
         Assert.Equal("7", Database.GetConfig("audio_cache_dias", ""));
         Assert.Contains("1 arquivo(s) removido(s)", tela.Markup);
 
-        tela.Find("input[maxlength='120']").Change("Balcão");
+        tela.Agir(() => tela.Find("input[maxlength='120']").Change("Balcão"));
         tela.Clicar("Salvar apelido");
         tela.WaitForAssertion(() => Assert.Equal("Balcão", Servico<Estacao>().Este?.Apelido));
 
