@@ -331,7 +331,7 @@ public sealed class AudioPlayer
         bool baixou = false;
         foreach (var parte in DividirTextoTts(texto, GoogleMaxChars))
         {
-            string chave = AudioStore.ChaveCache("google", GoogleVoz, GoogleModelo, GoogleIdioma, parte);
+            string chave = ChaveGoogle(parte);
             var audio = AudioStore.LerCache(chave);
             if (audio == null)
             {
@@ -418,7 +418,7 @@ public sealed class AudioPlayer
     {
         foreach (var parte in textos.Where(t => !string.IsNullOrWhiteSpace(t)).SelectMany(t => DividirTextoTts(t, GoogleMaxChars)).Distinct())
         {
-            string chave = AudioStore.ChaveCache("google", GoogleVoz, GoogleModelo, GoogleIdioma, parte);
+            string chave = ChaveGoogle(parte);
             if (File.Exists(AudioStore.CaminhoCache(chave))) continue;
             try { AudioStore.SalvarCache(chave, await BaixarGoogleAsync(parte)); }
             catch { return; }
@@ -665,5 +665,7 @@ public sealed class AudioPlayer
     }
 
     public static IEnumerable<string> ChavesCacheGoogle(string texto)
-        => DividirTextoTts(texto, GoogleMaxChars).Select(p => AudioStore.ChaveCache("google", GoogleVoz, GoogleModelo, GoogleIdioma, p));
+        => DividirTextoTts(texto, GoogleMaxChars).Select(ChaveGoogle);
+
+    private static string ChaveGoogle(string parte) => AudioStore.ChaveCache("google", GoogleVoz, GoogleModelo, GoogleIdioma, parte);
 }
