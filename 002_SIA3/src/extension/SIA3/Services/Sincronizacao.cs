@@ -429,9 +429,9 @@ END;
 
                 // Enquanto os vínculos não fecharem, a edição de item que já existe no site espera.
                 bool segurar = !await ConferirVinculosAsync(conta, contexto).ConfigureAwait(false);
-                if (Database.BancoRecemCriado && !AcervoConferido(conta))
+                if (!AcervoConferido(conta) && Database.BancoRecemCriado)
                     MarcarAcervoConferido(conta);
-                if (!AcervoConferido(conta))
+                else if (!AcervoConferido(conta))
                 {
                     // Descida completa que reconcilia o acervo local; as criações esperam por ela.
                     bool esgotada = ConferenciaEsgotada(conta);
@@ -444,10 +444,11 @@ END;
                     else
                         ConferirAcervo(conta);
                 }
-                ok = await EnviarAsync(conta, !AcervoConferido(conta) && !ConferenciaEsgotada(conta), segurar, contexto).ConfigureAwait(false)
+                bool soComVinculo = !AcervoConferido(conta) && !ConferenciaEsgotada(conta);
+                ok = await EnviarAsync(conta, soComVinculo, segurar, contexto).ConfigureAwait(false)
                      && await BaixarAsync(conta, false, null, contexto).ConfigureAwait(false);
                 if (ok && TemAckPendente())
-                    ok = await EnviarAsync(conta, !AcervoConferido(conta) && !ConferenciaEsgotada(conta), segurar, contexto).ConfigureAwait(false);
+                    ok = await EnviarAsync(conta, soComVinculo, segurar, contexto).ConfigureAwait(false);
                 ok &= contexto.Atual;
                 retidas = EdicoesRetidas = segurar ? ContarRetidas(conta) : 0;
                 if (ok)
