@@ -308,7 +308,7 @@ public sealed class AudioPlayer
     // (cache ou download); sem ele, a voz de reserva do Windows; sem ela, um bipe.
     private async Task<ResultadoAudio> FalarPadraoAsync(string texto, int vezes, SessaoLocal.Contexto? contexto)
     {
-        if (VozPadraoLegadaAi && AudioStore.LerCache(AudioStore.ChaveCache("eleven", VozPadraoElevenId, ElevenModelo, ElevenIdioma, texto)) is { } pronto)
+        if (VozPadraoLegadaAi && AudioStore.LerCache(ChaveEleven(VozPadraoElevenId, texto)) is { } pronto)
             return await TocarAsync(new[] { pronto }, vezes, SaidaAudio.VozElevenPadraoTocada);
         string motivo = "";
         if (!VozPadraoLegadaLocal)
@@ -360,7 +360,7 @@ public sealed class AudioPlayer
     private async Task<(byte[]? audio, string motivo)> AudioElevenAsync(string texto, string vozId, string vozNome,
         string tipo, long id, SessaoLocal.Contexto? contexto)
     {
-        string chave = AudioStore.ChaveCache("eleven", vozId, ElevenModelo, ElevenIdioma, texto);
+        string chave = ChaveEleven(vozId, texto);
         string voz = vozNome != "" ? vozNome : vozId;
         byte[]? audio = null;
         string origem, detalhe = "";
@@ -666,6 +666,8 @@ public sealed class AudioPlayer
 
     public static IEnumerable<string> ChavesCacheGoogle(string texto)
         => DividirTextoTts(texto, GoogleMaxChars).Select(ChaveGoogle);
+
+    private static string ChaveEleven(string vozId, string texto) => AudioStore.ChaveCache("eleven", vozId, ElevenModelo, ElevenIdioma, texto);
 
     private static string ChaveGoogle(string parte) => AudioStore.ChaveCache("google", GoogleVoz, GoogleModelo, GoogleIdioma, parte);
 }
