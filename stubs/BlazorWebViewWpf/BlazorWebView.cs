@@ -97,7 +97,8 @@ namespace Microsoft.AspNetCore.Components.WebView.Wpf
             protected override void SendMessage(string message) => core.PostWebMessageAsString(message);
 
             public bool Responder(string uri, out int status, out string texto, out Stream conteudo, out IDictionary<string, string> cabecalhos)
-                => TryGetResponseContent(uri, true, out status, out texto, out conteudo, out cabecalhos);
+                // O recurso é achado pelo caminho, sem a consulta (?…) nem o fragmento (#…), como num servidor web.
+                => TryGetResponseContent(uri.Split('?', '#')[0], true, out status, out texto, out conteudo, out cabecalhos);
 
             public void Receber(Uri fonte, string mensagem) => MessageReceived(fonte, mensagem);
         }
