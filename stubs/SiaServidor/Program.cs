@@ -223,7 +223,12 @@ public static class Servidor
             ["espacos_limite"] = estado.LimiteEspacos, ["espacos_em_uso"] = c.Espacos.Count,
             ["espaco"] = EspacoDe(c, d),
             ["audio_anexado"] = false, ["audio_anexado_planos"] = new JsonArray(),
-            ["capabilities"] = new JsonObject { ["sos_enabled"] = false, ["custom_playlist_enabled"] = false, ["ai_voice_enabled"] = false },
+            ["capabilities"] = new JsonObject
+            {
+                ["sos_enabled"] = false, ["custom_playlist_enabled"] = false, ["ai_voice_enabled"] = false,
+                ["ai_voice_quota"] = estado.QuotaVoz, ["ai_voice_used"] = c.Caracteres,
+                ["ai_voice_remaining"] = Math.Max(0, estado.QuotaVoz - c.Caracteres),
+            },
         })));
         api.MapGet("/versao", (HttpContext ctx) => Json(new JsonObject
         {

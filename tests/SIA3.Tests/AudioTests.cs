@@ -1,4 +1,6 @@
 using System.Reflection;
+using System.Security.Cryptography;
+using System.Text;
 using System.Text.Json.Nodes;
 using SIA3.Services;
 using SIA3.Stubs;
@@ -21,9 +23,11 @@ public class AudioTests : IDisposable
         Servidor.VozPadraoFora = false;
     }
 
-    private static async Task<(AudioPlayer player, SiaApi api)> Preparar()
+    // antes: o que o site já fez na conta (recebe o id dela) antes de o SIA consultar a licença.
+    private static async Task<(AudioPlayer player, SiaApi api)> Preparar(Action<int>? antes = null)
     {
         var (api, _) = await Entrar();
+        antes?.Invoke(Database.ContaId);
         var lic = new Licenca(api);
         await lic.ConsultarAsync();
         return (new AudioPlayer(new MusicPlayer(new Licenca(api)), new StreamingController(), new SiaVoz(api), lic), api);
@@ -83,6 +87,49 @@ public class AudioTests : IDisposable
         Assert.Contains(Database.GetGeracoes(), g => g[5] == "Bloqueado" && g[6] == "Vozes AI indisponíveis para este texto — o SIA usa a voz padrão");
     }
 
+    [Theory]
+    [InlineData(4000, "limite interno de 80% atingido (uso atual 80%)")]
+    [InlineData(5000, "franquia de caracteres da conta esgotada")]
+    public async Task VozAI_NoLimiteInternoOuSemCaracteres_NaoGeraEFalaNaVozPadrao(int usados, string detalhe)
+    {
+        var (player, _) = await Preparar(conta =>
+        {
+            Servidor.Conta(conta).Caracteres = usados;
+            Database.SetConfig("eleven_limite_interno", "80");
+            Database.SetConfig("eleven_limite_bloqueia", "1");
+        });
+
+        var r = await player.TocarRegistroAsync("eleven", "pt-br", "", "Texto novo da Voz AI", vozNome: "Portuguese", tipoRegistro: "aviso");
+
+        Assert.Equal(SaidaAudio.VozGoogleTocada, r.Saida);
+        Assert.Contains(Database.GetGeracoes(), g => g[5] == "Bloqueado" && g[6] == detalhe);
+        Assert.Equal(usados, Servidor.Conta(Database.ContaId).Caracteres);
+    }
+
+    [Fact]
+    public async Task CacheDeVersaoAnterior_TocaSemPedirAVoz_EImportadoFicaEmImportados()
+    {
+        var (player, _) = await Preparar();
+        var texto = "Recado gravado pela versão anterior " + Guid.NewGuid().ToString("N");
+        var antiga = Convert.ToHexStringLower(SHA256.HashData(Encoding.UTF8.GetBytes("Google pt-BR|" + texto)));
+        var wav = (await SiaServidor.Servidor.Falar("Sino", "pt-br"))!;
+        File.WriteAllBytes(Path.Combine(AudioStore.PastaCache, antiga + ".mp3"), wav);
+        int pedidos = Servidor.PedidosVozPadrao;
+
+        Assert.Equal(SaidaAudio.VozGoogleTocada, (await player.TocarRegistroAsync("padrao", "", "", texto)).Saida);
+        Assert.Equal(pedidos, Servidor.PedidosVozPadrao);
+        Assert.Equal("Cache", Database.GetGeracoes().First()[5]);
+
+        var arquivo = Guid.NewGuid().ToString("N") + ".wav";
+        File.WriteAllBytes(AudioImport.CaminhoCompleto(arquivo), wav);
+        await player.SalvarAudioDefinitivoAsync("aviso", 9, "arquivo", "", "sino.wav", "Sino", arquivo);
+        Assert.Equal(Path.Combine("Importados", arquivo), Database.GetAudioRegistro("aviso", 9)!.Arquivo);
+        Assert.False(File.Exists(Path.Combine(AudioStore.PastaSalvos, "aviso_9.wav")));
+        File.Delete(AudioImport.CaminhoCompleto(arquivo));
+        AudioStore.Reinicializa();
+        Assert.Equal(wav, File.ReadAllBytes(AudioImport.CaminhoCompleto(arquivo)));
+    }
+
     [Fact]
     public async Task VozDoCelularEFalarAgora_TocamPelosDelegadosDoApp()
     {
@@ -135,6 +182,12 @@ public class AudioTests : IDisposable
         await Esperar(() => SaidaSubstituta.Tocando);
         player.Stop();
         Assert.Equal(SaidaAudio.Cancelado, (await tocando).Saida);
+
+        // Parar enquanto a voz padrão ainda baixa as partes: nada sai.
+        var preparando = player.TocarRegistroAsync("padrao", "", "", string.Join(" ", Enumerable.Repeat("Frase longa que ainda vai ser baixada em partes.", 8)));
+        player.Stop();
+        Assert.Equal(SaidaAudio.Cancelado, (await preparando).Saida);
+        Assert.Single(SaidaSubstituta.Tocados);
     }
 
     // ------------------------------------------------------------ regras

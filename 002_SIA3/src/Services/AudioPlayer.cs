@@ -178,6 +178,9 @@ public sealed class AudioPlayer
     private WaveInEvent? _mic;
     private IWavePlayer? _micSaida;
     private float _bass, _treble;
+    // Limite interno da conta para gerar Vozes AI (% da franquia), e se ele bloqueia.
+    private int _limiteInterno;
+    private bool _limiteBloqueia;
 
     public AudioPlayer(MusicPlayer musica, StreamingController streaming, SiaVoz voz, Licenca lic)
     {
@@ -244,6 +247,9 @@ public sealed class AudioPlayer
             VozPadraoElevenId = Database.GetConfig("voz_padrao_eleven_id", "");
             VozPadraoElevenNome = Database.GetConfig("voz_padrao_eleven_nome", "");
             VozPadraoAiDispensadaId = Database.GetConfig("voz_padrao_ai_dispensada", "");
+            _limiteInterno = (int)Num("eleven_limite_interno", 0);
+            var bloqueia = Database.GetConfig("eleven_limite_bloqueia", "");
+            _limiteBloqueia = bloqueia == "1" || string.Equals(bloqueia, "true", StringComparison.OrdinalIgnoreCase);
         }
         catch { }
     }
@@ -255,6 +261,7 @@ public sealed class AudioPlayer
         int padraoLocal = 1, string vozNome = "", string tipoRegistro = "", long registroId = 0,
         SessaoLocal.Contexto? contexto = null)
     {
+        var parar = _parar.Token;
         int vezes = Math.Max(1, padraoLocal);
         if (contexto is { Atual: false })
             return new ResultadoAudio(SaidaAudio.Cancelado, "a conta mudou antes de falar");
@@ -265,36 +272,36 @@ public sealed class AudioPlayer
             if (bytes == null && registroId > 0 && Database.GetAudioRegistro(tipoRegistro, registroId) is { Origem: "importado" } reg)
                 bytes = AudioStore.LerDefinitivo(reg);
             if (bytes != null)
-                return await TocarAsync(new[] { bytes }, vezes, SaidaAudio.ArquivoTocado);
-            var r = await FalarPadraoAsync(texto, vezes, contexto);
+                return await TocarAsync(new[] { bytes }, vezes, SaidaAudio.ArquivoTocado, parar);
+            var r = await FalarPadraoAsync(texto, vezes, contexto, parar);
             return new ResultadoAudio(r.Saida, "arquivo de áudio não encontrado" + (r.Motivo != "" ? "; " + r.Motivo : ""), arquivoNaoTocou: true);
         }
         if (fonte == "eleven" && !string.IsNullOrWhiteSpace(vozId))
         {
             var (audio, motivo) = await AudioElevenAsync(texto, vozId, vozNome, tipoRegistro, registroId, contexto);
             if (audio != null)
-                return await TocarAsync(new[] { audio }, vezes, SaidaAudio.ElevenTocado);
-            var r = await FalarPadraoAsync(texto, vezes, contexto);
+                return await TocarAsync(new[] { audio }, vezes, SaidaAudio.ElevenTocado, parar);
+            var r = await FalarPadraoAsync(texto, vezes, contexto, parar);
             return new ResultadoAudio(r.Saida, motivo + (r.Motivo != "" ? "; " + r.Motivo : ""));
         }
-        return await FalarPadraoAsync(texto, vezes, contexto);
+        return await FalarPadraoAsync(texto, vezes, contexto, parar);
     }
 
     /// Aviso rápido (Tocar mensagem, SOS): a voz padrão, com a música abaixada.
-    public Task<ResultadoAudio> AvisarAsync(string texto) => FalarPadraoAsync(texto, 1, null);
+    public Task<ResultadoAudio> AvisarAsync(string texto) => FalarPadraoAsync(texto, 1, null, _parar.Token);
 
     /// A voz do celular: WAV que chegou na descida.
     public async Task<ResultadoAudio> PlayVozBytesAsync(byte[] bytes, int repeticoes = 1, SessaoLocal.Contexto? contexto = null)
     {
         if (contexto is { Atual: false })
             return new ResultadoAudio(SaidaAudio.Cancelado, "a conta mudou antes de tocar");
-        return await TocarAsync(new[] { bytes }, Math.Max(1, repeticoes), SaidaAudio.ArquivoTocado);
+        return await TocarAsync(new[] { bytes }, Math.Max(1, repeticoes), SaidaAudio.ArquivoTocado, _parar.Token);
     }
 
     /// Prévia de um arquivo importado: termina quando o som termina; erro vira exceção.
     public async Task PlayFileAsync(string caminhoCompleto)
     {
-        var r = await TocarAsync(new[] { File.ReadAllBytes(caminhoCompleto) }, 1, SaidaAudio.ArquivoTocado);
+        var r = await TocarAsync(new[] { File.ReadAllBytes(caminhoCompleto) }, 1, SaidaAudio.ArquivoTocado, _parar.Token);
         if (r.Saida == SaidaAudio.Falhou) throw new InvalidOperationException(r.Motivo);
     }
 
@@ -306,22 +313,21 @@ public sealed class AudioPlayer
 
     // A voz padrão: Voz AI antiga já pronta, voz do Windows escolhida antes, ou o Google
     // (cache ou download); sem ele, a voz de reserva do Windows; sem ela, um bipe.
-    private async Task<ResultadoAudio> FalarPadraoAsync(string texto, int vezes, SessaoLocal.Contexto? contexto)
+    private async Task<ResultadoAudio> FalarPadraoAsync(string texto, int vezes, SessaoLocal.Contexto? contexto, CancellationToken parar)
     {
-        if (VozPadraoLegadaAi && AudioStore.LerCache(ChaveEleven(VozPadraoElevenId, texto)) is { } pronto)
-            return await TocarAsync(new[] { pronto }, vezes, SaidaAudio.VozElevenPadraoTocada);
+        if (VozPadraoLegadaAi && LerCache(VozPadraoElevenId, texto, ChaveEleven(VozPadraoElevenId, texto)) is { } pronto)
+            return await TocarAsync(new[] { pronto }, vezes, SaidaAudio.VozElevenPadraoTocada, parar);
         string motivo = "";
         if (!VozPadraoLegadaLocal)
         {
             var (partes, erro) = await PartesGoogleAsync(texto, contexto);
             if (partes != null)
-                return await TocarAsync(partes, vezes, SaidaAudio.VozGoogleTocada);
+                return await TocarAsync(partes, vezes, SaidaAudio.VozGoogleTocada, parar);
             motivo = "voz Google indisponível (" + erro + ")";
         }
         if (VozWindows(texto, VozPadraoLegadaLocal ? VozNome : "") is { } wav)
-            return await TocarAsync(new[] { wav }, vezes, SaidaAudio.VozWindowsTocada, motivo);
-        var bipe = await TocarAsync(new[] { Bipe() }, 1, SaidaAudio.ApenasBipe, motivo + "; sem vozes do Windows");
-        return bipe.Saida == SaidaAudio.ApenasBipe ? bipe : new ResultadoAudio(SaidaAudio.Falhou, bipe.Motivo);
+            return await TocarAsync(new[] { wav }, vezes, SaidaAudio.VozWindowsTocada, parar, motivo);
+        return await TocarAsync(new[] { Bipe() }, 1, SaidaAudio.ApenasBipe, parar, motivo + "; sem vozes do Windows");
     }
 
     // As partes do texto na voz Google: do cache ou baixadas (e guardadas). Null se faltar alguma.
@@ -332,7 +338,7 @@ public sealed class AudioPlayer
         foreach (var parte in DividirTextoTts(texto, GoogleMaxChars))
         {
             string chave = ChaveGoogle(parte);
-            var audio = AudioStore.LerCache(chave);
+            var audio = LerCache(VozGoogleNome, parte, chave);
             if (audio == null)
             {
                 try { audio = await BaixarGoogleAsync(parte); }
@@ -366,8 +372,10 @@ public sealed class AudioPlayer
         string origem, detalhe = "";
         if (id > 0 && Database.GetAudioRegistro(tipo, id) is { } reg && reg.Chave == chave && AudioStore.LerDefinitivo(reg) is { } salvo)
             (audio, origem) = (salvo, "Salvo");
-        else if (AudioStore.LerCache(chave) is { } cache)
+        else if (LerCache(vozId, texto, chave) is { } cache)
             (audio, origem) = (cache, "Cache");
+        else if (LimiteDaVozAi() is { } limite)
+            (origem, detalhe) = ("Bloqueado", limite);
         else if (_lic.AiVoiceEnabled != true)
             (origem, detalhe) = ("Bloqueado", DetalheBloqueado);
         else
@@ -382,7 +390,18 @@ public sealed class AudioPlayer
             }
         }
         Database.RegistraGeracao(tipo, voz, texto.Length, origem, detalhe);
-        return (audio, audio != null ? "" : origem == "Bloqueado" ? DetalheBloqueado : "voz ElevenLabs falhou: " + detalhe);
+        return (audio, audio != null ? "" : origem == "Bloqueado" ? detalhe : "voz ElevenLabs falhou: " + detalhe);
+    }
+
+    // A franquia de caracteres da conta acabou, ou o uso chegou ao limite interno que bloqueia:
+    // não gera (o que já está pronto continua tocando). Null = pode gerar.
+    private string? LimiteDaVozAi()
+    {
+        if (_lic.AiVoiceQuota <= 0) return null;
+        if (_lic.AiVoiceRemaining <= 0) return "franquia de caracteres da conta esgotada";
+        int uso = Math.Min(100, (int)Math.Round((double)_lic.AiVoiceUsed / _lic.AiVoiceQuota * 100));
+        return _limiteBloqueia && _limiteInterno > 0 && uso >= _limiteInterno
+            ? $"limite interno de {_limiteInterno}% atingido (uso atual {uso}%)" : null;
     }
 
     private static Database.AudioRegistro RegistroEleven(string tipo, long id, string vozId, string vozNome, string texto, string chave, byte[] audio)
@@ -401,6 +420,7 @@ public sealed class AudioPlayer
                 AudioStore.SalvarDefinitivo(new Database.AudioRegistro
                 {
                     TipoRegistro = tipoRegistro, RegistroId = registroId, Nome = vozNome, Origem = "importado",
+                    Arquivo = Path.Combine("Importados", audioArquivo),
                     Formato = Path.GetExtension(audioArquivo).TrimStart('.'), Mp3 = File.ReadAllBytes(AudioImport.CaminhoCompleto(audioArquivo)),
                 });
             else
@@ -419,7 +439,7 @@ public sealed class AudioPlayer
         foreach (var parte in textos.Where(t => !string.IsNullOrWhiteSpace(t)).SelectMany(t => DividirTextoTts(t, GoogleMaxChars)).Distinct())
         {
             string chave = ChaveGoogle(parte);
-            if (File.Exists(AudioStore.CaminhoCache(chave))) continue;
+            if (LerCache(VozGoogleNome, parte, chave) != null) continue;
             try { AudioStore.SalvarCache(chave, await BaixarGoogleAsync(parte)); }
             catch { return; }
         }
@@ -454,10 +474,9 @@ public sealed class AudioPlayer
     }
 
     // Toca os clipes em ordem, "vezes" vezes, na vez de cada um e com o som dos outros abaixado.
-    private async Task<ResultadoAudio> TocarAsync(IReadOnlyList<byte[]> clipes, int vezes, SaidaAudio saida, string motivo = "")
+    private async Task<ResultadoAudio> TocarAsync(IReadOnlyList<byte[]> clipes, int vezes, SaidaAudio saida, CancellationToken parar, string motivo = "")
     {
         await _vez.WaitAsync();
-        var parar = _parar.Token;
         await AbaixarAsync();
         try
         {
@@ -488,7 +507,7 @@ public sealed class AudioPlayer
         using var saida = CriarSaida();
         var fim = new TaskCompletionSource(TaskCreationOptions.RunContinuationsAsynchronously);
         saida.PlaybackStopped += (_, e) => { if (e.Exception != null) fim.TrySetException(e.Exception); else fim.TrySetResult(); };
-        saida.Init(Cadeia(leitor.ToSampleProvider(), medidor));
+        saida.Init(Cadeia(leitor.ToSampleProvider(), medidor, Velocidade));
         saida.Play();
         using (parar.Register(() => saida.Stop()))
             await fim.Task;
@@ -503,11 +522,11 @@ public sealed class AudioPlayer
             ? new WaveFileReader(ms) : new Mp3FileReader(ms);
     }
 
-    // Volume → velocidade → grave/agudo (que limita em ±1) → medidor → saída.
-    private ISampleProvider Cadeia(ISampleProvider fonte, MedidorPicoVoz medidor)
+    // Volume → velocidade → grave/agudo (que limita em ±1) → medidor → saída. O microfone,
+    // ao vivo, vai sem a velocidade (v = 1).
+    private ISampleProvider Cadeia(ISampleProvider fonte, MedidorPicoVoz medidor, float v)
     {
         ISampleProvider s = new VolumeSampleProvider(fonte) { Volume = Gain };
-        float v = Velocidade;
         if (Math.Abs(v - 1f) > 0.01f)
         {
             // Reamostra para tocar mais rápido (ou devagar) e devolve o tom com o pitch shift.
@@ -538,7 +557,7 @@ public sealed class AudioPlayer
             mic.DataAvailable += (_, e) => buffer.AddSamples(e.Buffer, 0, e.BytesRecorded);
             var saida = CriarSaida();
             _medidor = new MedidorPicoVoz();
-            saida.Init(Cadeia(buffer.ToSampleProvider(), _medidor));
+            saida.Init(Cadeia(buffer.ToSampleProvider(), _medidor, 1f));
             mic.StartRecording();
             saida.Play();
             (_mic, _micSaida, MicAoVivo) = (mic, saida, true);
@@ -666,6 +685,10 @@ public sealed class AudioPlayer
 
     public static IEnumerable<string> ChavesCacheGoogle(string texto)
         => DividirTextoTts(texto, GoogleMaxChars).Select(ChaveGoogle);
+
+    // O cache pela chave nova ou, sem ele, pela chave das versões anteriores (voz|texto).
+    private static byte[]? LerCache(string vozKeyAntiga, string texto, string chave)
+        => AudioStore.LerCache(chave) ?? AudioStore.LerCacheLegado(vozKeyAntiga, texto, chave);
 
     private static string ChaveEleven(string vozId, string texto) => AudioStore.ChaveCache("eleven", vozId, ElevenModelo, ElevenIdioma, texto);
 
