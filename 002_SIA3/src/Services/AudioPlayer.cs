@@ -439,7 +439,7 @@ public sealed class AudioPlayer
         foreach (var parte in textos.Where(t => !string.IsNullOrWhiteSpace(t)).SelectMany(t => DividirTextoTts(t, GoogleMaxChars)).Distinct())
         {
             string chave = ChaveGoogle(parte);
-            if (LerCache(VozGoogleNome, parte, chave) != null) continue;
+            if (File.Exists(AudioStore.CaminhoCache(chave)) || AudioStore.LerCacheLegado(VozGoogleNome, parte, chave) != null) continue;
             try { AudioStore.SalvarCache(chave, await BaixarGoogleAsync(parte)); }
             catch { return; }
         }
