@@ -47,6 +47,7 @@ public static class Program
         var resultado = new Atualizacao.Resultado(
             Atualizacao.Codigo.Falhou, "A atualização não chegou a começar.", null);
 
+        var trabalhando = false;
         janela.Loaded += (_, _) =>
         {
             // O avisador de progresso é chamado no meio do trabalho (que roda em
@@ -54,6 +55,7 @@ public static class Program
             trabalho.Passo += (texto, progresso) =>
                 janela.Dispatcher.Invoke(() => janela.DefinirPasso(texto, progresso));
 
+            trabalhando = true;
             _ = Task.Run(() =>
             {
                 try
@@ -65,6 +67,7 @@ public static class Program
                     resultado = new Atualizacao.Resultado(
                         Atualizacao.Codigo.Falhou, "A atualização falhou de forma inesperada.", ex.Message);
                 }
+                trabalhando = false;
 
                 janela.Dispatcher.Invoke(() =>
                 {
@@ -81,6 +84,9 @@ public static class Program
             });
         };
 
+        // A janela não tem o X, mas o Alt+F4 ainda fecha: enquanto o trabalho roda ela
+        // fica aberta, senão o processo acaba no meio da troca dos arquivos.
+        janela.Closing += (_, e) => e.Cancel = trabalhando;
         janela.Closed += (_, _) => app.Shutdown();
         app.Run(janela);
 
