@@ -441,6 +441,8 @@ public class FonteAudioPicker : ComponentBase, IDisposable
                 versaoSelect++;
                 return;
             }
+            // O select volta à fonte atual; só vira Voz AI quando uma voz for escolhida
+            versaoSelect++;
             modalVisivel = true;
             return;
         }

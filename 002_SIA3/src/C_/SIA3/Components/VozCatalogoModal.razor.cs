@@ -321,7 +321,7 @@ public class VozCatalogoModal : ComponentBase
                     builder.OpenElement(124, "button");
                     builder.AddAttribute(125, "type", "button");
                     builder.AddAttribute(126, "class", "act ghost voice-btn");
-                    builder.AddAttribute(127, "disabled", vozPreviewCarregando == v.Id || tocandoId == v.Id);
+                    builder.AddAttribute(127, "disabled", vozPreviewCarregando == v.Id);
                     builder.AddAttribute(128, "onclick", EventCallback.Factory.Create<MouseEventArgs>(this, new Func<Task>(() => TocarPreview(v))));
                     if (vozPreviewCarregando == v.Id)
                     {
@@ -532,12 +532,16 @@ public class VozCatalogoModal : ComponentBase
 
         try
         {
-            // Usa JS eval para tocar o áudio no player da página
-            var js = $"const a = document.getElementById('voice-preview-player'); a.src = {System.Text.Json.JsonSerializer.Serialize(previewUrl)}; a.play().catch(() => {{}}); a.onended = function() {{ a.src = ''; }};";
-            await JS.InvokeVoidAsync("eval", js);
+            // Usa JS eval para tocar o áudio no player da página; a chamada só volta
+            // quando o player esvazia parado (fim do áudio ou Parar) ou não consegue tocar
+            var js = $"const a = document.getElementById('voice-preview-player'); a.src = {System.Text.Json.JsonSerializer.Serialize(previewUrl)}; a.onended = function() {{ a.src = ''; }}; new Promise(r => {{ a.addEventListener('emptied', function f() {{ if (a.paused) {{ a.removeEventListener('emptied', f); r(); }} }}); a.play().catch(r); }});";
             tocandoId = v.Id;
+            try { StateHasChanged(); } catch { }
+            await JS.InvokeVoidAsync("eval", js);
         }
         catch { }
+        if (tocandoId == v.Id)
+            tocandoId = "";
     }
     
     private async Task PararPreview()
