@@ -164,16 +164,16 @@ public sealed class Atualizacao(string zip, string pastaApp, int pid, string? sh
     // A primeira alteração de um caminho expõe a versão anterior; as seguintes preservam-na.
     private void Registrar(string arquivo) => _alterados.TryAdd(arquivo, File.Exists(arquivo));
 
-    /// <summary>Raiz do pacote, sem escape, nem raiz/drive, nem atravessar saída da pasta.</summary>
+    /// <summary>Caminho de uma entrada do pacote na pasta do programa: sem raiz/drive, sem "." ou ".." e sem sair da pasta.</summary>
     private string Destino(string nome)
     {
         if (Path.IsPathRooted(nome) || nome.Contains(':') || nome.Split('/', '\\').Any(p => p is "." or ".."))
             throw new InvalidDataException("Pacote com caminho inválido: " + nome);
-        var raiz = Path.GetFullPath(nome, _pastaApp);
-        if (!raiz.StartsWith(_pastaApp + Path.DirectorySeparatorChar, StringComparison.OrdinalIgnoreCase))
+        var caminho = Path.GetFullPath(nome, _pastaApp);
+        if (!caminho.StartsWith(_pastaApp + Path.DirectorySeparatorChar, StringComparison.OrdinalIgnoreCase))
             throw new InvalidDataException("Pacote com caminho inválido: " + nome);
-        ConferirSemLinks(raiz);
-        return raiz;
+        ConferirSemLinks(caminho);
+        return caminho;
     }
 
     private static void ConferirSemLinks(string caminho)

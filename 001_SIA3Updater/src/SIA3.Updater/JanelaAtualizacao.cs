@@ -25,7 +25,7 @@ public sealed class JanelaAtualizacao : Window
     private static readonly Brush Superf   = Congelar("#16161F");
     private static readonly Brush Borda    = Congelar("#23232F");
     private static readonly Brush Texto    = Congelar("#ECECF4");
-    private static readonly Brush Texto2   = Congelar("#9A9AB2");
+    private static readonly Brush TextoSuave = Congelar("#9A9AB2");
     private static readonly Brush Acento   = Congelar("#7C6CFF");
     private static readonly Brush Perigo   = Congelar("#E23B3B");
     private static readonly Brush Trilho   = Congelar("#2A2A3A");
@@ -93,7 +93,7 @@ public sealed class JanelaAtualizacao : Window
         textos.Children.Add(_subtitulo = new TextBlock
         {
             Text = "Não feche esta janela.",
-            Foreground = Texto2,
+            Foreground = TextoSuave,
             FontFamily = new FontFamily("Segoe UI"),
             FontSize = 12,
             Margin = new Thickness(0, 2, 0, 0),
@@ -127,7 +127,7 @@ public sealed class JanelaAtualizacao : Window
 
         _detalhe = new TextBlock
         {
-            Foreground = Texto2,
+            Foreground = TextoSuave,
             FontFamily = new FontFamily("Segoe UI"),
             FontSize = 12,
             TextWrapping = TextWrapping.Wrap,
@@ -144,7 +144,7 @@ public sealed class JanelaAtualizacao : Window
             HorizontalAlignment = HorizontalAlignment.Right,
             Margin = new Thickness(0, 18, 0, 0),
             Visibility = Visibility.Collapsed,
-            Foreground = System.Windows.Media.Brushes.White,
+            Foreground = Brushes.White,
             Background = Acento,
             BorderThickness = new Thickness(0),
             FontFamily = new FontFamily("Segoe UI"),
