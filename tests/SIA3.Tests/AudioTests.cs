@@ -79,7 +79,7 @@ public class AudioTests : IDisposable
     {
         var (player, _) = await Preparar();
 
-        var r = await player.TocarRegistroAsync("eleven", "pt-br", "", "Teste da voz", padraoLocal: 1, vozNome: "Portuguese",
+        var r = await player.TocarRegistroAsync("eleven", "pt-br", "", "Teste da voz", repeticoes: 1, vozNome: "Portuguese",
             tipoRegistro: "aviso", registroId: 0);
 
         Assert.Equal(SaidaAudio.VozGoogleTocada, r.Saida);
@@ -220,7 +220,7 @@ public class AudioTests : IDisposable
         var (player, _) = await Preparar();
         var texto = string.Join(" ", Enumerable.Repeat("Frase de teste para partir em duas partes.", 5));
 
-        await player.TocarRegistroAsync("padrao", "", "", texto, padraoLocal: 3);
+        await player.TocarRegistroAsync("padrao", "", "", texto, repeticoes: 3);
 
         Assert.Equal(2, AudioPlayer.DividirTextoTts(texto, 180).Count);
         Assert.Equal(6, SaidaSubstituta.Tocados.Count);

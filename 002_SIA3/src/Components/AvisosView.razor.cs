@@ -26,7 +26,7 @@ public partial class AvisosView : ComponentBase, IDisposable
         try
         {
             var res = await Player.TocarRegistroAsync(fonte, vozId, audioArquivo,
-                mensagem.Trim(), padraoLocal: 1, vozNome: vozNome,
+                mensagem.Trim(), repeticoes: 1, vozNome: vozNome,
                 tipoRegistro: "aviso", registroId: editId);
             // Um teste que não saiu como prometia não pode passar por "gostei, ficou bom".
             var evento = res.EventoHistorico("EXECUTADO");

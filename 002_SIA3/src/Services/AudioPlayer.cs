@@ -256,13 +256,13 @@ public sealed class AudioPlayer
 
     // ================================================================ reprodução
 
-    /// Fala ou toca um aviso/anúncio pela fonte dele; padraoLocal é o número de repetições.
+    /// Fala ou toca um aviso/anúncio pela fonte dele; repeticoes é o número de vezes.
     public async Task<ResultadoAudio> TocarRegistroAsync(string fonte, string vozId, string audioArquivo, string texto,
-        int padraoLocal = 1, string vozNome = "", string tipoRegistro = "", long registroId = 0,
+        int repeticoes = 1, string vozNome = "", string tipoRegistro = "", long registroId = 0,
         SessaoLocal.Contexto? contexto = null)
     {
         var parar = _parar.Token;
-        int vezes = Math.Max(1, padraoLocal);
+        int vezes = Math.Max(1, repeticoes);
         if (contexto is { Atual: false })
             return new ResultadoAudio(SaidaAudio.Cancelado, "a conta mudou antes de falar");
         if (fonte == "arquivo")
