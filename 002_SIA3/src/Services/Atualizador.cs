@@ -81,7 +81,7 @@ public sealed class Atualizador
         {
             info.Url = pacote.Value.TryGetProperty("url", out var u) ? u.GetString() ?? "" : "";
             info.Sha256 = pacote.Value.TryGetProperty("sha256", out var h) ? h.GetString() ?? "" : "";
-            info.Assinatura = pacote.Value.TryGetProperty("assinatura", out var as_) && as_.ValueKind == JsonValueKind.String ? as_.GetString() ?? "" : "";
+            info.Assinatura = pacote.Value.TryGetProperty("assinatura", out var assin) && assin.ValueKind == JsonValueKind.String ? assin.GetString() ?? "" : "";
             info.Tamanho = pacote.Value.TryGetProperty("tamanho", out var t) && t.ValueKind == JsonValueKind.Number ? t.GetInt64() : 0;
         }
         Ultima = info;

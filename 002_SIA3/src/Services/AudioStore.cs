@@ -105,9 +105,9 @@ public static class AudioStore
             foreach (byte b in hash) hex.Append(b.ToString("x2"));
             string p = Path.Combine(PastaCache, hex + ".mp3");
             if (!File.Exists(p)) return null;
-            byte[] b2 = File.ReadAllBytes(p);
-            SalvarCache(chaveNova, b2);
-            return b2;
+            byte[] audio = File.ReadAllBytes(p);
+            SalvarCache(chaveNova, audio);
+            return audio;
         }
         catch { return null; }
     }

@@ -67,7 +67,7 @@ public static class ElevenLabs
     public static string UltimoErro { get; private set; } = "";
 
     /// <summary>
-    /// Rede BLOQUEADA nesta fase: as chamadas retornam "indisponível" sem
+    /// Rede BLOQUEADA: as chamadas retornam "indisponível" sem
     /// encostar na rede.
     /// </summary>
     static readonly bool RedeDesligada = true;

@@ -348,8 +348,8 @@ public sealed class Estacao
         EspacosLimite = r.Campo("limite") is { ValueKind: JsonValueKind.Number } l && l.TryGetInt32(out int lim)
             ? lim
             : -1;
-        EspacosEmUso = r.Campo("em_uso") is { ValueKind: JsonValueKind.Number } u && u.TryGetInt32(out int eu)
-            ? eu
+        EspacosEmUso = r.Campo("em_uso") is { ValueKind: JsonValueKind.Number } u && u.TryGetInt32(out int emUso)
+            ? emUso
             : -1;
         ErroEspacos = "";
         return true;
@@ -413,7 +413,7 @@ public sealed class Estacao
             bool filaMudou = false;
             bool semResposta = false;
             long espacoAntes = EspacoAtualId;
-            (bool cicloOk, ResultadoEspaco r) pedidoEspaco = await _sync.ExecutarComCicloParadoAsync(
+            (bool cicloOk, ResultadoEspaco resultado) = await _sync.ExecutarComCicloParadoAsync(
                 async () =>
                 {
                     if (!origem.Atual)
@@ -478,8 +478,6 @@ public sealed class Estacao
                     RegistrarNoLog("este computador entrou no espaço " + (id > 0 ? id.ToString(CultureInfo.InvariantCulture) : "(id não informado na resposta)") + " — " + oQue + (cursorZerado ? "; descida completa pedida" : "; o cursor não pôde ser apagado agora — a próxima descida confere o espaço e recomeça completa"));
                     return new ResultadoEspaco { Ok = true };
                 }, TimeSpan.FromSeconds(30)).ConfigureAwait(false);
-            bool cicloOk = pedidoEspaco.cicloOk;
-            ResultadoEspaco r2 = pedidoEspaco.r;
             if (filaMudou)
             {
                 Disparar();
@@ -489,7 +487,7 @@ public sealed class Estacao
                 return Falha("A sincronização deste computador ainda está em andamento. Aguarde alguns segundos e tente de novo.");
             }
 
-            if (!r2.Ok && semResposta && origem.Atual)
+            if (!resultado.Ok && semResposta && origem.Atual)
             {
                 // A resposta não chegou: a licença diz se a troca foi feita no servidor.
                 bool respondeu = false;
@@ -529,14 +527,14 @@ public sealed class Estacao
                 RegistrarNoLog("pedido de espaço sem resposta (" + oQue + "); a licença " + (respondeu ? "não mostrou a troca" : "também não respondeu"));
                 return Falha("O servidor não respondeu a tempo, e não deu para confirmar se a escolha chegou até ele. Se chegou, este computador passa a tocar o conteúdo do espaço escolhido assim que o servidor confirmar. Confira a internet e tente de novo em instantes.");
             }
-            if (r2.Ok)
+            if (resultado.Ok)
             {
                 // A consulta da licença roda ao fundo; a sincronização no espaço novo vai no finally.
                 pedirCiclo = true;
                 _ = _lic.ConsultarAsync();
                 Disparar();
             }
-            return r2;
+            return resultado;
         }
         catch (Exception e)
         {

@@ -30,8 +30,7 @@ public sealed class EstadoComunicacao {
     // identidade e reinicia o estado quando o contexto mudou.
     public Retrato Atual {
         get {
-            var m = SessaoLocal.TravaIdentidade;
-            lock (m)
+            lock (SessaoLocal.TravaIdentidade)
             {
                 var c = SessaoLocal.Capturar();
                 lock (_trava)

@@ -478,7 +478,7 @@ public sealed class GeracaoSia
     public bool Ok { get; set; }
     public long Id { get; set; }
     public string HistoryItemId { get; set; } = "";
-    public System.Nullable<long> Bytes { get; set; }
+    public long? Bytes { get; set; }
     public bool Cache { get; set; }
     public string Erro { get; set; } = "";
 }

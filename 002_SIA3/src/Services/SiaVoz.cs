@@ -197,6 +197,6 @@ namespace SIA3.Services
             return n;
         }
 
-        public static System.Boolean ServicoHabilitado { get; set; } = true;
+        public static bool ServicoHabilitado { get; set; } = true;
    }
 }
