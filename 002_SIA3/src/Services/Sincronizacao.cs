@@ -132,7 +132,7 @@ CREATE TABLE IF NOT EXISTS sync_aplicados (
     PRIMARY KEY (tipo, remoto_id)
 );
 
--- AVISAR AGORA (18/09/2026, migração 027): o imediato que JÁ FALOU aqui e o
+-- AVISAR AGORA: o imediato que JÁ FALOU aqui e o
 -- servidor ainda não confirmou. Tabela e não memória: fechar entre falar e
 -- confirmar não perde o ACK — e serve de dedução (reentrega do mesmo id não
 -- fala de novo). feito_em em segundos Unix: linha sem confirmação sai sozinha
@@ -142,14 +142,14 @@ CREATE TABLE IF NOT EXISTS sync_agora_feito (
     feito_em  INTEGER NOT NULL DEFAULT (strftime('%s','now'))
 );
 
--- VOZ IMEDIATA DO CELULAR (20/09/2026): o WAV que JA TOCOU aqui e o servidor
+-- VOZ IMEDIATA DO CELULAR: o WAV que JA TOCOU aqui e o servidor
 -- ainda não confirmou. Mesma disciplina da tabela acima.
 CREATE TABLE IF NOT EXISTS sync_agora_audio_feito (
     remoto_id INTEGER NOT NULL PRIMARY KEY,
     feito_em  INTEGER NOT NULL DEFAULT (strftime('%s','now'))
 );
 
--- RECUSADOS PELO PLANO (SIA 3.4.0, SIA-PLANOS-ESPACOS.md §5): item que o servidor
+-- RECUSADOS PELO PLANO: item que o servidor
 -- NÃO gravou porque o plano da conta não tem o recurso (hoje: áudio anexado).
 -- O item continua no banco local e continua PENDENTE em sync_itens — nada é
 -- descartado, e ele sobe sozinho no dia em que o plano permitir ou a fonte mudar.
@@ -166,9 +166,9 @@ CREATE TABLE IF NOT EXISTS sync_recusados (
     PRIMARY KEY (tipo, local_id)
 );
 
--- ARQUIVO ANEXADO DE ITEM QUE SAIU DO ESPAÇO (SIA 3.4.0). O marcador de outro
--- espaço apaga a cópia local (SIA-PLANOS-ESPACOS.md §4.3), mas o MP3 anexado
--- NESTE computador fica no disco (§4.9) — e o nome dele só existia na linha
+-- ARQUIVO ANEXADO DE ITEM QUE SAIU DO ESPAÇO. O marcador de outro
+-- espaço apaga a cópia local, mas o MP3 anexado
+-- NESTE computador fica no disco — e o nome dele só existia na linha
 -- apagada, porque o arquivo nunca trafega. Sem guardar o nome, o item que o site
 -- devolve a este espaço desceria sem arquivo e nunca mais tocaria o áudio que o
 -- cliente anexou aqui. Guarda só o nome do arquivo DESTE disco (nada do conteúdo
