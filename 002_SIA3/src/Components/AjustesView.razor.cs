@@ -766,8 +766,8 @@ public class AjustesView : ComponentBase, IDisposable
         {
             try
             {
-                var t = await JS.InvokeAsync<string>("siaGetTheme");
-                tema = t; StateHasChanged();
+                tema = await JS.InvokeAsync<string>("siaGetTheme");
+                StateHasChanged();
             }
             catch { }
         }
