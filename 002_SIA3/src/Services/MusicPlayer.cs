@@ -111,8 +111,11 @@ public sealed class MusicPlayer : IDisposable {
 	public void Carregar() {
 		var alvo = SessaoLocal.Capturar();
 		SessaoLocal.AplicarSeAtual(alvo, () => {
+			var atual = Atual;
 			Playlist = Database.GetMusicas();
 			_origemPlaylist = alvo;
+			// A faixa atual continua a mesma se a lista mudou antes dela.
+			if (atual != null && Playlist.FindIndex(f => f.Id == atual.Id) is var i and >= 0) Index = i;
 			if (Index >= Playlist.Count) Index = Playlist.Count - 1;
 		});
 		Notify();
