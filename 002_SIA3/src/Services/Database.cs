@@ -226,6 +226,8 @@ public static class Database
                 chk.CommandText = "PRAGMA integrity_check";
                 if (chk.ExecuteScalar() as string != "ok")
                 {
+                    c.Close();
+                    SqliteConnection.ClearPool(c);   // solta o arquivo antes de apagar
                     File.Delete(DbPath);       // cópia ruim é descartada
                     return;
                 }
