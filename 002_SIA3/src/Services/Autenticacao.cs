@@ -140,6 +140,7 @@ public sealed class Autenticacao
             }
         }
         AssinaturaAteLabel = "";
+        PlanoRotulo = ""; AssinaturaExpira = null;
         AplicarAssinatura(r.Campo("assinatura"));
 
         Autenticado = true;
