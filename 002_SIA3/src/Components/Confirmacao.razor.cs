@@ -79,6 +79,7 @@ public class Confirmacao : ComponentBase, IDisposable
         _rotuloConfirmar = rotuloConfirmar;
         _aberto = true;
         _focar = true;
+        _resposta?.TrySetResult(false);   // a pergunta anterior, ainda aberta, fica como cancelada
         _resposta = new TaskCompletionSource<bool>(TaskCreationOptions.RunContinuationsAsynchronously);
         StateHasChanged();
         return _resposta.Task;
