@@ -1418,7 +1418,7 @@ SELECT COUNT(*) FROM sync_itens s
                 using var c = new SqliteConnection(Cs);
                 c.Open();
                 using var cmd = c.CreateCommand();
-                cmd.CommandText = "SELECT (SELECT COUNT(*) FROM sync_aplicados) + (SELECT COUNT(*) FROM sync_agora_feito)";
+                cmd.CommandText = "SELECT (SELECT COUNT(*) FROM sync_aplicados) + (SELECT COUNT(*) FROM sync_agora_feito) + (SELECT COUNT(*) FROM sync_agora_audio_feito)";
                 return Convert.ToInt64(cmd.ExecuteScalar()) > 0;
             }
             catch { return false; }
