@@ -557,9 +557,13 @@ public sealed class AudioPlayer
             mic.DataAvailable += (_, e) => buffer.AddSamples(e.Buffer, 0, e.BytesRecorded);
             var saida = CriarSaida();
             _medidor = new MedidorPicoVoz();
-            saida.Init(Cadeia(buffer.ToSampleProvider(), _medidor, 1f));
-            mic.StartRecording();
-            saida.Play();
+            try
+            {
+                saida.Init(Cadeia(buffer.ToSampleProvider(), _medidor, 1f));
+                mic.StartRecording();
+                saida.Play();
+            }
+            catch { mic.Dispose(); saida.Dispose(); throw; }   // microfone ou saída recusados: solta os dois
             (_mic, _micSaida, MicAoVivo) = (mic, saida, true);
             _ = AbaixarAsync();
             return null;
