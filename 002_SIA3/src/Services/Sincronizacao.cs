@@ -49,6 +49,8 @@ namespace SIA3.Services
         private const int TetoConferencia = 12;
         private const string ChaveVinculosConferidos = "vinculos_conferidos";
         private const int LoteConferenciaVinculos = 500;
+        // Confirmações ainda não aceitas pelo servidor: itens aplicados, textos e áudios imediatos.
+        private const string SqlConfirmacoesPendentes = "SELECT (SELECT COUNT(*) FROM sync_aplicados) + (SELECT COUNT(*) FROM sync_agora_feito) + (SELECT COUNT(*) FROM sync_agora_audio_feito)";
 
         private readonly HashSet<long> _agoraFalando = new HashSet<long>();
         private readonly object _agoraTrava = new object();
@@ -516,7 +518,7 @@ END;
                     using var c = new SqliteConnection(Cs);
                     c.Open();
                     using var cmd = c.CreateCommand();
-                    cmd.CommandText = "SELECT (SELECT COUNT(*) FROM sync_aplicados) + (SELECT COUNT(*) FROM sync_agora_feito) + (SELECT COUNT(*) FROM sync_agora_audio_feito)";
+                    cmd.CommandText = SqlConfirmacoesPendentes;
                     confirmada = Convert.ToInt64(cmd.ExecuteScalar()) == 0;
                 });
             }
@@ -1418,7 +1420,7 @@ SELECT COUNT(*) FROM sync_itens s
                 using var c = new SqliteConnection(Cs);
                 c.Open();
                 using var cmd = c.CreateCommand();
-                cmd.CommandText = "SELECT (SELECT COUNT(*) FROM sync_aplicados) + (SELECT COUNT(*) FROM sync_agora_feito) + (SELECT COUNT(*) FROM sync_agora_audio_feito)";
+                cmd.CommandText = SqlConfirmacoesPendentes;
                 return Convert.ToInt64(cmd.ExecuteScalar()) > 0;
             }
             catch { return false; }
